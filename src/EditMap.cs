@@ -172,7 +172,7 @@ namespace FarLands
             }
         }
 
-        private sealed class Snapshot
+        internal sealed class Snapshot
         {
             public readonly Dictionary<(int, int), ZoneEdit> Zones;
             public readonly HashSet<TileKey> Cells;
@@ -192,6 +192,7 @@ namespace FarLands
 
         private readonly object _write = new object();
         private volatile Snapshot _snap = new Snapshot();
+        internal Snapshot Capture() => _snap;
         private readonly List<(int X, int Z)> _changed = new List<(int X, int Z)>();
         private readonly HashSet<(int X, int Z)> _changedSet = new HashSet<(int X, int Z)>();
     }

@@ -15,6 +15,8 @@ namespace FarLands
         /// Adjacent tiles share their edge row of vertices, hence one more than the quads.
         /// </summary>
         public const int Verts = Quads + 1;
+        /// <summary>Quads per tile edge, as the mesh layout and surface read it.</summary>
+        public const int GridSize = Quads;
         /// <summary>Metres between samples at level 0.</summary>
         public const float BaseSpacing = 8f;
         /// <summary>Coarsest detail level.</summary>

@@ -162,6 +162,7 @@ public class ZNet : MonoBehaviour
 public class ZNetView : MonoBehaviour
 {
     public ZDO Zdo;
+    public bool m_distant;
     public ZDO GetZDO() => Zdo;
     public bool IsValid() => Zdo != null;
 }
@@ -235,7 +236,7 @@ public class HeightmapBuilder
 
 public class TerrainLod : MonoBehaviour { Material m_material; }
 
-public class AltBiome { public string Name = ""; public string Parent = ""; }
+public class AltBiome { public string m_name = ""; public List<string> m_blockVegetationNames = new List<string>(); }
 
 public class BiomeSector
 {

@@ -906,14 +906,6 @@ namespace UnityEngine
         public void Unload(bool unloadAllLoadedObjects) { }
     }
 
-    public struct TreeInstance
-    {
-        public Vector3 position;
-        public float widthScale, heightScale, rotation;
-        public Color32 color, lightmapColor;
-        public int prototypeIndex;
-    }
-
     public sealed class Gradient
     {
         public GradientColorKey[] colorKeys { get; set; } = new GradientColorKey[0];
@@ -951,28 +943,6 @@ namespace UnityEngine
         public bool isPlaying { get; set; }
     }
 
-    public struct Random
-    {
-        private uint _state;
-        public static Random CreateFromIndex(uint index)
-        {
-            uint h = index * 0x9E3779B9u + 0x7F4A7C15u;
-            h ^= h >> 16; h *= 0x85EBCA6Bu; h ^= h >> 13; h *= 0xC2B2AE35u; h ^= h >> 16;
-            return new Random { _state = h == 0 ? 1u : h };
-        }
-        private uint Next() { _state ^= _state << 13; _state ^= _state >> 17; _state ^= _state << 5; return _state; }
-        public float NextFloat() => (Next() >> 8) * (1f / 16777216f);
-        public float NextFloat(float min, float max) => min + NextFloat() * (max - min);
-        public int NextInt(int min, int max) => min + (int)(Next() % (uint)(max - min));
-        public uint NextUInt() => Next();
-        public static float value => (float)s_shared.NextDouble();
-        public static float Range(float min, float max) => min + value * (max - min);
-        public static int Range(int min, int max) => min + s_shared.Next(max - min);
-        public static void InitState(int seed) => s_shared = new System.Random(seed);
-        private static System.Random s_shared = new System.Random(0);
-        public static Vector3 insideUnitSphere => new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f));
-        public static Vector2 insideUnitCircle => new Vector2(Range(-1f, 1f), Range(-1f, 1f));
-    }
 }
 
 namespace Unity.Collections
@@ -995,4 +965,46 @@ namespace Unity.Collections
         public System.Collections.Generic.IEnumerator<T> GetEnumerator() => ((System.Collections.Generic.IEnumerable<T>)_items).GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
+}
+
+// Stand-in for the Unity.Mathematics package: the seeded random stream and hashes the plug-in draws from.
+namespace Unity.Mathematics
+{
+    public struct int4 { public int x, y, z, w; public int4(int x, int y, int z, int w) { this.x = x; this.y = y; this.z = z; this.w = w; } }
+    public struct uint2 { public uint x, y; public uint2(uint x, uint y) { this.x = x; this.y = y; } }
+
+    public static class math
+    {
+        static uint Mix(uint h, uint v) { h ^= v * 0xCC9E2D51u; h = (h << 15) | (h >> 17); return h * 0x1B873593u + 0xE6546B64u; }
+        static uint Final(uint h) { h ^= h >> 16; h *= 0x85EBCA6Bu; h ^= h >> 13; h *= 0xC2B2AE35u; return h ^ (h >> 16); }
+        public static uint hash(int4 v) => Final(Mix(Mix(Mix(Mix(0x02E5BE93u, (uint)v.x), (uint)v.y), (uint)v.z), (uint)v.w));
+        public static uint hash(uint2 v) => Final(Mix(Mix(0x4473BBB1u, v.x), v.y));
+    }
+
+    public struct Random
+    {
+        private uint _state;
+        public static Random CreateFromIndex(uint index)
+        {
+            uint h = index * 0x9E3779B9u + 0x7F4A7C15u;
+            h ^= h >> 16; h *= 0x85EBCA6Bu; h ^= h >> 13; h *= 0xC2B2AE35u; h ^= h >> 16;
+            return new Random { _state = h == 0 ? 1u : h };
+        }
+        private uint Next() { _state ^= _state << 13; _state ^= _state >> 17; _state ^= _state << 5; return _state; }
+        public float NextFloat() => (Next() >> 8) * (1f / 16777216f);
+    }
+}
+
+// Stand-in for the post-processing stack: a camera's profile and its fog switch.
+namespace UnityEngine.PostProcessing
+{
+    public sealed class FogModel { public bool enabled { get; set; } = true; }
+    public sealed class PostProcessingProfile : Object { public FogModel fog = new FogModel(); }
+    public sealed class PostProcessingBehaviour : MonoBehaviour { public PostProcessingProfile profile; }
+}
+
+// Stand-in for UnityEngine.UI: the plug-in names the namespace but uses none of its members here.
+namespace UnityEngine.UI
+{
+    public class Text : Behaviour { public string text { get; set; } = ""; }
 }
