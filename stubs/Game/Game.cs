@@ -59,6 +59,7 @@ public class ZDO
     public Vector3 GetVec3(int hash, Vector3 fallback) => Get(hash, fallback);
     public byte[] GetByteArray(int hash, byte[] fallback = null) => Get(hash, fallback);
     public byte[] GetByteArray(string name, byte[] fallback = null) => Get(name.GetStableHashCode(), fallback);
+    public bool GetByteArray(int hash, out byte[] value) { value = Get<byte[]>(hash, null); return value != null; }
     public string GetString(int hash, string fallback = "") => Get(hash, fallback);
     public bool GetBool(int hash, bool fallback = false) => Get(hash, fallback);
 }
@@ -477,3 +478,49 @@ public class MineRock5 : MonoBehaviour { }
 public class Destructible : MonoBehaviour { }
 public class Ship : MonoBehaviour { }
 public class Location : MonoBehaviour { }
+
+/// <summary>Draws a mesh many times; the stand-in only holds its settings.</summary>
+public class InstanceRenderer : MonoBehaviour
+{
+    public Mesh m_mesh;
+    public bool m_useLod;
+    public float m_lodMaxDistance = 100f;
+    public UnityEngine.Rendering.ShadowCastingMode m_shadowCasting = UnityEngine.Rendering.ShadowCastingMode.Off;
+}
+
+/// <summary>The game's particle mist around the player; m_maxDistance is how far it reaches.</summary>
+public class ParticleMist : MonoBehaviour
+{
+    public static ParticleMist instance;
+    public float m_maxDistance = 270f;
+}
+
+public class LightFlicker : MonoBehaviour
+{
+    public enum LightFlashSettings { None, Lower, Higher, Normal }
+    public float m_flickerIntensity = 0.1f, m_flickerSpeed = 10f;
+    public LightFlashSettings m_flashSetting = LightFlashSettings.Normal;
+    public float m_flashMultiplier = 1f;
+}
+
+public class Fireplace : MonoBehaviour
+{
+    public bool m_infiniteFuel;
+    public float m_secPerFuel = 3f;
+}
+
+/// <summary>The hashes of the saved values the plug-in reads.</summary>
+public static class ZDOVars
+{
+    public static readonly int s_state = "state".GetStableHashCode(), s_fuel = "fuel".GetStableHashCode(),
+        s_lastTime = "lastTime".GetStableHashCode(), s_dead = "dead".GetStableHashCode(),
+        s_TCData = "TCData".GetStableHashCode(), s_creator = "creator".GetStableHashCode(),
+        s_location = "location".GetStableHashCode(), s_roomData = "roomData".GetStableHashCode(),
+        s_scaleHash = "scale".GetStableHashCode(), s_scaleScalarHash = "scaleScalar".GetStableHashCode();
+}
+
+/// <summary>The game's own settings the plug-in reads.</summary>
+public static class Settings
+{
+    public static bool ReduceFlashingLights;
+}
