@@ -210,7 +210,7 @@ namespace BepInEx.Configuration
         public override object BoxedValue { get => Value; set => Value = (T)value; }
     }
 
-    internal static class TomlTypeConverter
+    public static class TomlTypeConverter
     {
         public static string ConvertToString(object value, Type type)
         {
