@@ -25,7 +25,7 @@ namespace FarLands
         Matrix4x4 worldToLocalMatrix = gameObject.transform.worldToLocalMatrix;
         // Renderers for each kind come from the prefab's chosen LOD; parts are stored relative to
         // the prefab root through its world-to-local matrix.
-        MeshRenderer[] array = PrefabParts.Lod(gameObject, true);
+        MeshRenderer[] array = PrefabParts.Lod(gameObject, true).ToArray();
         for (int j = 0; j < array.Length; j++)
         {
           MeshParts.Add(list, i, gameObject, array[j], worldToLocalMatrix, true);

@@ -348,13 +348,13 @@ public class ZoneSystem : MonoBehaviour
     public static bool ZonesWithinRadius(Vector2s a, Vector2s b, int radius) => Math.Abs(a.x - b.x) <= radius && Math.Abs(a.y - b.y) <= radius;
     public bool GetGroundHeight(Vector3 at, out float height) { height = WorldGenerator.instance?.GetHeight(at.x, at.z) ?? 0f; return true; }
 
-    public struct SectorIndex { public int Sector; }
+    public struct SectorIndex { public uint Sector; }
     /// <summary>The index of a zone in the world's flat sector array.</summary>
     public static SectorIndex SectorToIndex(Vector2s s)
     {
         const int width = 512, half = width / 2;
         int x = s.x + half, y = s.y + half;
-        return new SectorIndex { Sector = x < 0 || y < 0 || x >= width || y >= width ? -1 : y * width + x };
+        return new SectorIndex { Sector = x < 0 || y < 0 || x >= width || y >= width ? uint.MaxValue : (uint)(y * width + x) };
     }
 
     public class ZoneVegetation
@@ -472,7 +472,7 @@ public class Leviathan : MonoBehaviour { }
 public class LocationProxy : MonoBehaviour { }
 public class DungeonGenerator : MonoBehaviour { }
 public class LodFadeInOut : MonoBehaviour { }
-public class Pickable : MonoBehaviour { }
+public class Pickable : MonoBehaviour { public GameObject m_hideWhenPicked; }
 public class TreeBase : MonoBehaviour { }
 public class MineRock5 : MonoBehaviour { }
 public class Destructible : MonoBehaviour { }
@@ -523,4 +523,10 @@ public static class ZDOVars
 public static class Settings
 {
     public static bool ReduceFlashingLights;
+}
+
+/// <summary>A mist area's mister: how wide and high its mist stands.</summary>
+public class Mister : MonoBehaviour
+{
+    public float m_radius = 20f, m_height = 10f;
 }

@@ -168,6 +168,7 @@ namespace UnityEngine
         public int childCount => _children.Count;
         public Transform GetChild(int i) => _children[i];
         public Transform root => _parent == null ? this : _parent.root;
+        public bool IsChildOf(Transform p) => this == p || (_parent != null && _parent.IsChildOf(p));
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
