@@ -17,6 +17,8 @@ namespace FarLands
     public sealed class ForestCell
     {
         public const int ZonesPerSide = 8;
+        /// <summary>The name the cell's callers read ZonesPerSide under.</summary>
+        public const int Zones = ZonesPerSide;
 
         public readonly TileKey Key;
         /// <summary>Every record of the cell.</summary>
@@ -48,6 +50,14 @@ namespace FarLands
             // Floor division, so negative zones map correctly: zone -1 and zone -8 give cell -1,
             // and zone -9 gives cell -2. Truncating integer division would put zone -1 in cell 0.
             return new TileKey(0, (int)Math.Floor(zoneX / 8d), (int)Math.Floor(zoneZ / 8d));
+        }
+
+        /// <summary>How far a point lies from a cell's bounds, in metres; 0 inside it.</summary>
+        public static float Distance(TileKey key, float x, float z)
+        {
+            Bounds(key, out float minX, out float minZ, out float maxX, out float maxZ);
+            float dx = Math.Max(0f, Math.Max(minX - x, x - maxX)), dz = Math.Max(0f, Math.Max(minZ - z, z - maxZ));
+            return (float)Math.Sqrt(dx * dx + dz * dz);
         }
 
         /// <summary>A cell's horizontal bounds, in metres.</summary>
