@@ -43,9 +43,9 @@ internal sealed class GlowTypes
     public GlowType? Get(int prefabHash)
     {
         if (_types.TryGetValue(prefabHash, out var type)) return type;
-        var prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefabHash) : null;
         // Nothing is cached without a scene, so the hash is read once the scene is there.
         if (ZNetScene.instance == null) return null;
+        var prefab = ZNetScene.instance.GetPrefab(prefabHash);
         return _types[prefabHash] = prefab == null ? null : Make(prefab);
     }
 
