@@ -56,7 +56,7 @@ internal sealed class BuildingDrawer : IDisposable
 
     public BuildingDrawer(Action<Vector2s, List<ZDO>> piecesOf, Func<ZDO, bool> merged,
         Func<int, LocationParts> partsOf) =>
-        _hider = new PieceHider(piecesOf, merged, partsOf);
+        _hider = new PieceHider(piecesOf, merged);
 
     /// <summary>
     /// Draw shows the merge of a whole-flagged zone only when this is true for it.

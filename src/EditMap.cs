@@ -101,49 +101,15 @@ namespace FarLands
         public bool Known(TileKey cell) => _snap.Cells.Contains(cell);
         public bool HasZone(int zoneX, int zoneZ) => _snap.Zones.ContainsKey((zoneX, zoneZ));
 
-        /// <summary>The edited height change at a world point: its zone's <see cref="ZoneEdit"/>'s sample, 0 where nothing was edited.</summary>
-        public float Delta(float x, float z)
-        {
-            // The snapshot is read once, so the lookup needs no lock and sees one consistent map.
-            var snap = _snap;
-            var zx = ForestCell.ZoneOf(x);
-            var zz = ForestCell.ZoneOf(z);
-            return snap.Zones.TryGetValue((zx, zz), out var edit) ? edit.DeltaAt(x, z) : 0f;
-        }
+        public float Delta(float x, float z) => _snap.Delta(x, z);
+        public bool Paint(float x, float z, out uint paint) => _snap.Paint(x, z, out paint);
+        public uint PrintOver(float minX, float minZ, float maxX, float maxZ) => _snap.PrintOver(minX, minZ, maxX, maxZ);
 
-        /// <summary>The paint at a world point, with whether any is there.</summary>
-        public bool Paint(float x, float z, out uint paint)
-        {
-            var snap = _snap;
-            if (snap.Zones.TryGetValue((ForestCell.ZoneOf(x), ForestCell.ZoneOf(z)), out var edit))
-                return edit.PaintAt(x, z, out paint);
-            paint = 0;
-            return false;
-        }
+        public IEnumerable<TileKey> KnownCells => _snap.Cells;
 
-        /// <summary>
-        /// A hash over the edited zones inside the box, their coordinates and prints; 0 when the
-        /// box holds none.
-        /// </summary>
-        public uint PrintOver(float minX, float minZ, float maxX, float maxZ)
+        public void ForgetCells(IEnumerable<TileKey> cells)
         {
-            var snap = _snap;
-            // An FNV-style hash over 32-bit words. Zones are visited in a fixed Z-major order, so
-            // the same edits always give the same hash.
-            var hash = 2166136261u;
-            var any = false;
-            for (int zz = ForestCell.ZoneOf(minZ); zz <= ForestCell.ZoneOf(maxZ); zz++)
-                for (int zx = ForestCell.ZoneOf(minX); zx <= ForestCell.ZoneOf(maxX); zx++)
-                    if (snap.Zones.TryGetValue((zx, zz), out var edit))
-                    {
-                        any = true;
-                        hash = (hash ^ (uint)zx) * 16777619u;
-                        hash = (hash ^ (uint)zz) * 16777619u;
-                        hash = (hash ^ edit.Print) * 16777619u;
-                    }
-            if (!any) return 0;
-            // 0 is reserved for a box with no edits, so a hash that happens to be 0 becomes 1.
-            return hash == 0 ? 1u : hash;
+            foreach (var cell in cells) ForgetCell(cell);
         }
 
         /// <summary>
@@ -187,6 +153,48 @@ namespace FarLands
             {
                 Zones = new Dictionary<(int, int), ZoneEdit>(from.Zones);
                 Cells = new HashSet<TileKey>(from.Cells);
+            }
+
+            /// <summary>The edited height change at a world point: its zone's <see cref="ZoneEdit"/>'s sample, 0 where nothing was edited.</summary>
+            public float Delta(float x, float z)
+            {
+                // A snapshot never changes, so the lookup needs no lock and sees one consistent map.
+                    var zx = ForestCell.ZoneOf(x);
+                var zz = ForestCell.ZoneOf(z);
+                return Zones.TryGetValue((zx, zz), out var edit) ? edit.DeltaAt(x, z) : 0f;
+            }
+
+            /// <summary>The paint at a world point, with whether any is there.</summary>
+            public bool Paint(float x, float z, out uint paint)
+            {
+                    if (Zones.TryGetValue((ForestCell.ZoneOf(x), ForestCell.ZoneOf(z)), out var edit))
+                    return edit.PaintAt(x, z, out paint);
+                paint = 0;
+                return false;
+            }
+
+            /// <summary>
+            /// A hash over the edited zones inside the box, their coordinates and prints; 0 when the
+            /// box holds none.
+            /// </summary>
+            public uint PrintOver(float minX, float minZ, float maxX, float maxZ)
+            {
+                    // An FNV-style hash over 32-bit words. Zones are visited in a fixed Z-major order, so
+                // the same edits always give the same hash.
+                var hash = 2166136261u;
+                var any = false;
+                for (int zz = ForestCell.ZoneOf(minZ); zz <= ForestCell.ZoneOf(maxZ); zz++)
+                    for (int zx = ForestCell.ZoneOf(minX); zx <= ForestCell.ZoneOf(maxX); zx++)
+                        if (Zones.TryGetValue((zx, zz), out var edit))
+                        {
+                            any = true;
+                            hash = (hash ^ (uint)zx) * 16777619u;
+                            hash = (hash ^ (uint)zz) * 16777619u;
+                            hash = (hash ^ edit.Print) * 16777619u;
+                        }
+                if (!any) return 0;
+                // 0 is reserved for a box with no edits, so a hash that happens to be 0 becomes 1.
+                return hash == 0 ? 1u : hash;
             }
         }
 

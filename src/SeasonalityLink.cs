@@ -4,6 +4,7 @@
  * single attempt while Seasonality is loaded, and later calls return that first outcome.
  */
 using System.Reflection;
+using BepInEx;
 using BepInEx.Bootstrap;
 using HarmonyLib;
 

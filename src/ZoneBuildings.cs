@@ -301,6 +301,24 @@ namespace FarLands
             return new BuildingCell(Key, map);
         }
 
+        /// <summary>
+        /// This cell without the pieces and glows at the height interiors are built at; the same cell when it holds none.
+        /// </summary>
+        public BuildingCell WithoutInteriors()
+        {
+            static bool Interior(PlacedPiece p) => p.Y >= ZoneBuildingsReader.InteriorHeight;
+            if (!Zones.Values.Any(z => z.Pieces.Any(Interior) || z.Glows.Any(Interior))) return this;
+            var map = new Dictionary<(int X, int Z), ZoneBuildings>();
+            foreach (var kv in Zones)
+            {
+                var z = kv.Value;
+                var kept = new ZoneBuildings(z.ZoneX, z.ZoneZ, z.Print, z.Pieces.Where(p => !Interior(p)).ToArray(), z.Glows.Where(p => !Interior(p)).ToArray(), z.Edit);
+                if (!kept.IsEmpty) map[kv.Key] = kept;
+            }
+
+            return new BuildingCell(Key, map);
+        }
+
         public IEnumerable<ZoneEdit> Edits
         {
             get { return Zones.Values.Where(z => z.Edit != null && !z.Edit.IsEmpty).Select(z => z.Edit); }

@@ -62,7 +62,7 @@ namespace FarLands
         /// <summary>
         /// Positions at or above this y count as interiors; ZoneTrees uses the same threshold.
         /// </summary>
-        private const float InteriorHeight = 3000f;
+        internal const float InteriorHeight = 3000f;
         /// <summary>
         /// A record is a 4-byte hash then six 4-byte floats; the room loops step by this and stop
         /// before a record would run past the array.

@@ -36,6 +36,11 @@ public struct ZDOID : IEquatable<ZDOID>
 public class ZDO
 {
     public ZDOID m_uid;
+    /// <summary>Whether the scene has made the object's live instance.</summary>
+    public bool Created;
+    /// <summary>Whether the object is seen from afar, past the loaded zones.</summary>
+    public bool Distant;
+    public uint DataRevision;
     int _prefab;
     Vector3 _position;
     Quaternion _rotation = Quaternion.identity;
@@ -49,7 +54,7 @@ public class ZDO
     public void SetRotation(Quaternion r) => _rotation = r;
     public Vector2s GetSector() => ZoneSystem.GetZone(_position);
     T Get<T>(int hash, T fallback) => _values.TryGetValue(hash, out var v) && v is T t ? t : fallback;
-    public void Set(int hash, object value) => _values[hash] = value;
+    public void Set(int hash, object value) { _values[hash] = value; DataRevision++; }
     public int GetInt(int hash, int fallback = 0) => Get(hash, fallback);
     public int GetInt(string name, int fallback = 0) => Get(name.GetStableHashCode(), fallback);
     public long GetLong(int hash, long fallback = 0) => Get(hash, fallback);
@@ -122,16 +127,24 @@ public class ZRoutedRpc
 {
     public static ZRoutedRpc instance;
     public static long Everybody => 0;
-    readonly Dictionary<string, Action<long, ZPackage>> _handlers = new Dictionary<string, Action<long, ZPackage>>();
-    public void Register<T>(string name, Action<long, T> handler) where T : ZPackage => _handlers[name] = (s, p) => handler(s, (T)p);
+    readonly Dictionary<string, Action<long, object[]>> _handlers = new Dictionary<string, Action<long, object[]>>();
+    public void Register(string name, Action<long> handler) => _handlers[name] = (s, p) => handler(s);
+    public void Register<T>(string name, Action<long, T> handler) where T : ZPackage => _handlers[name] = (s, p) => handler(s, (T)p[0]);
+    public void InvokeRoutedRPC(string name, params object[] parameters) => InvokeRoutedRPC(Everybody, name, parameters);
     /// <summary>Delivers at once to this machine's own handler: the stand-in has no peers.</summary>
     public void InvokeRoutedRPC(long target, string name, params object[] parameters)
     {
-        if (_handlers.TryGetValue(name, out var h) && parameters.Length > 0 && parameters[0] is ZPackage p) h(0, p);
+        if (_handlers.TryGetValue(name, out var h)) h(0, parameters);
     }
 }
 
-public class ZNetPeer { public long m_uid; }
+public class ZNetPeer
+{
+    public long m_uid;
+    public Vector3 m_refPos;
+    public bool Ready = true;
+    public bool IsReady() => Ready;
+}
 
 public class SimulationDistance
 {
@@ -175,6 +188,8 @@ public class ZNetScene : MonoBehaviour
     Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
     public GameObject GetPrefab(int hash) => m_prefabs.Find(p => p.name.GetStableHashCode() == hash);
     public GameObject GetPrefab(string name) => m_prefabs.Find(p => p.name == name);
+    public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out var view) ? view : null;
+    public GameObject FindInstance(ZDOID id) => ZDOMan.instance?.GetZDO(id) is ZDO zdo ? FindInstance(zdo)?.gameObject : null;
     /// <summary>Makes the live object of a saved one from its prefab.</summary>
     public GameObject CreateObject(ZDO zdo)
     {
@@ -186,6 +201,7 @@ public class ZNetScene : MonoBehaviour
         var view = made.AddComponent<ZNetView>();
         view.Zdo = zdo;
         m_instances[zdo] = view;
+        zdo.Created = true;
         return made;
     }
 }
@@ -200,6 +216,7 @@ public class Heightmap : MonoBehaviour
     }
     [Flags] public enum BiomeArea { Edge = 1, Median = 2, Everything = 3 }
 
+    public Material m_material;
     static readonly List<Heightmap> s_all = new List<Heightmap>();
     public static List<Heightmap> GetAllHeightmaps() => s_all;
     public static float GetLodHideDistance() => 128f;
@@ -210,6 +227,7 @@ public class Heightmap : MonoBehaviour
         Biome.AshLands => new Color(1f, 0f, 0f, 1f), Biome.DeepNorth => new Color(0f, 1f, 0f, 0f),
         Biome.Mistlands => new Color(0f, 0f, 1f, 1f), _ => new Color(0f, 0f, 0f, 0f),
     };
+    public static Color GetBiomeColor(BiomeSector sector) => GetBiomeColor(sector.Biome);
     public bool GetHeight(Vector3 at, out float height)
     {
         height = WorldGenerator.instance?.GetHeight(at.x, at.z) ?? 0f;
@@ -246,6 +264,7 @@ public class BiomeSector
     public static readonly BiomeSector EmptyEdge = new BiomeSector();
     public static readonly BiomeSector EmptyBlackForest = new BiomeSector();
     public List<AltBiome> AltBiomes = new List<AltBiome>();
+    public Heightmap.Biome Biome;
 }
 
 public class BiomeData { public BiomeSector[] Sectors = Array.Empty<BiomeSector>(); }
@@ -268,6 +287,8 @@ public class WorldGenerator
         var random = new System.Random(seed);
         _offX = random.Next(-10000, 10000);
         _offZ = random.Next(-10000, 10000);
+        var biomes = (Heightmap.Biome[])Enum.GetValues(typeof(Heightmap.Biome));
+        m_world.m_biomeData.Sectors = Array.ConvertAll(biomes, b => new BiomeSector { Biome = b });
     }
 
     /// <summary>Smooth value noise in [0, 1] over a grid of hashed corners.</summary>
@@ -322,7 +343,13 @@ public class WorldGenerator
         return (BaseHeight(x, z) - 0.05f) * 200f + 30f;
     }
 
-    public BiomeSector GetBiomeSector(Vector3 at, bool preGeneration = false) => BiomeSector.Empty;
+    public BiomeSector GetBiomeSector(Vector3 at, bool preGeneration = false) => GetBiomeSector(at.x, at.z);
+    /// <summary>The stand-in's world has one sector for each biome.</summary>
+    public BiomeSector GetBiomeSector(float x, float z)
+    {
+        var biome = GetBiome(x, z);
+        return Array.Find(m_world.m_biomeData.Sectors, s => s.Biome == biome) ?? BiomeSector.Empty;
+    }
     public static float GetForestFactor(Vector3 at) => Noise(at.x * 0.01f, at.z * 0.01f) * 2f;
     public static bool IsAshlands(float x, float z) => z < -9000f + Mathf.Abs(x) * 0.2f && x * x + z * z > 64000000f;
     public static bool IsDeepnorth(float x, float z) => z > 9000f - Mathf.Abs(x) * 0.2f && x * x + z * z > 64000000f;
@@ -346,6 +373,8 @@ public class ZoneSystem : MonoBehaviour
     public bool IsZoneLoaded(Vector3 at) => IsZoneLoaded(GetZone(at));
     public bool IsZoneGenerated(Vector2s zone) => m_generatedZones.Contains(zone);
     public static bool ZonesWithinRadius(Vector2s a, Vector2s b, int radius) => Math.Abs(a.x - b.x) <= radius && Math.Abs(a.y - b.y) <= radius;
+    /// <summary>The round test outside classic simulation distance; the stand-in uses one circle for the near and the distant area.</summary>
+    public bool ZonesWithinRadius(Vector2s a, Vector2s b, int radius, bool distantArea) => (a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y) <= radius * radius;
     public bool GetGroundHeight(Vector3 at, out float height) { height = WorldGenerator.instance?.GetHeight(at.x, at.z) ?? 0f; return true; }
 
     public struct SectorIndex { public uint Sector; }
@@ -392,6 +421,11 @@ namespace SoftReferenceableAssets
     {
         public T Asset;
         public bool IsValid => Asset != null;
+        /// <summary>The stand-in holds its asset already, so it is loaded whenever it is there.</summary>
+        public bool IsLoaded => Asset != null;
+        public bool IsLoading => false;
+        public string name => Asset != null ? Asset.name : "";
+        public void LoadAsync() { }
         public void Load() { }
         public void Release() { }
     }
@@ -416,6 +450,10 @@ public class EnvMan : MonoBehaviour
     EnvSetup m_currentEnv = new EnvSetup(), m_prevEnv, m_nextEnv;
     float m_transitionTimer;
     public float DayFraction;
+    public long m_dayLengthSec = 1200;
+    public float m_sunHorizonTransitionH = 0.08f, m_sunHorizonTransitionL = 0.02f;
+    public EnvSetup GetCurrentEnvironment() => m_currentEnv;
+    public int GetDay() => (int)((ZNet.instance?.GetTimeSeconds() ?? 0) / m_dayLengthSec);
     /// <summary>Sets the day's light and fog from the weather, as the game does each frame.</summary>
     void SetEnv(EnvSetup env, float dayInt, float nightInt, float morningInt, float eveningInt, float dt)
     {
@@ -440,6 +478,9 @@ public class ClutterSystem : MonoBehaviour
     }
     public List<Clutter> m_clutter = new List<Clutter>();
     public float m_distance = 40f;
+    public int Resets;
+    /// <summary>Throws away the grass patches within the radius, to be made again; the stand-in counts the resets.</summary>
+    public void ResetGrass(Vector3 center, float radius) => Resets++;
 }
 
 public class Player : MonoBehaviour
@@ -447,6 +488,59 @@ public class Player : MonoBehaviour
     public static Player m_localPlayer;
     public bool Teleporting;
     public bool IsTeleporting() => Teleporting;
+    public readonly List<string> Messages = new List<string>();
+    public void Message(MessageHud.MessageType type, string text) => Messages.Add(text);
+}
+
+public class MessageHud : MonoBehaviour
+{
+    public static MessageHud instance;
+    public enum MessageType { TopLeft = 1, Center = 2 }
+}
+
+public class Hud : MonoBehaviour
+{
+    public static Hud instance;
+    public CanvasGroup m_loadingScreen;
+    public static bool UserHidden;
+    public static bool IsUserHidden() => UserHidden;
+}
+
+public enum LiquidType { Water, Tar, All = 10 }
+
+public static class Floating
+{
+    /// <summary>The sea level wherever there is a world; -10000 where there is none.</summary>
+    public static float GetLiquidLevel(Vector3 at, float waveFactor = 1f, LiquidType type = LiquidType.All) => ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : -10000f;
+}
+
+public class Water : MonoBehaviour
+{
+    public float m_drawDistance = 300f;
+    public void ApplySettings() { }
+}
+
+public class WaterVolume : MonoBehaviour { }
+
+public class GraphicsSettingsManager
+{
+    public class GraphicsSettings { public bool m_distantShadows = true; }
+    public static GraphicsSettingsManager Instance;
+    public GraphicsSettings ActiveSettings = new GraphicsSettings();
+}
+
+public static class Version
+{
+    public static string Number = "0.0.0";
+    public static string GetVersionString(bool includeMercurialHash = false) => Number;
+}
+
+public class DungeonDB : MonoBehaviour
+{
+    public static DungeonDB instance;
+    public class RoomData { public SoftReferenceableAssets.SoftReference<GameObject> m_prefab; public Room.Theme m_theme; }
+    public readonly Dictionary<int, RoomData> Rooms = new Dictionary<int, RoomData>();
+    public RoomData GetRoom(int hash) => Rooms.TryGetValue(hash, out var room) ? room : null;
 }
 
 public static class Utils
@@ -470,14 +564,24 @@ public class Room : MonoBehaviour
 public class WearNTear : MonoBehaviour { }
 public class Leviathan : MonoBehaviour { }
 public class LocationProxy : MonoBehaviour { }
-public class DungeonGenerator : MonoBehaviour { }
+public class DungeonGenerator : MonoBehaviour { public Room.Theme m_themes; }
 public class LodFadeInOut : MonoBehaviour { }
 public class Pickable : MonoBehaviour { public GameObject m_hideWhenPicked; }
 public class TreeBase : MonoBehaviour { }
 public class MineRock5 : MonoBehaviour { }
-public class Destructible : MonoBehaviour { }
+public class Destructible : MonoBehaviour { public GameObject m_spawnWhenDestroyed; }
 public class Ship : MonoBehaviour { }
-public class Location : MonoBehaviour { }
+public class Location : MonoBehaviour { public Transform m_interiorTransform; }
+public class RandomSpawn : MonoBehaviour { public GameObject m_OffObject; }
+public class RandomObject : MonoBehaviour { }
+public class MineRock : MonoBehaviour { }
+public class HoverText : MonoBehaviour { }
+public class DropOnDestroyed : MonoBehaviour { }
+public class Vagon : MonoBehaviour { }
+/// <summary>A zone's saved land edits.</summary>
+public class TerrainComp : MonoBehaviour { void Load() { } }
+public enum RenderGroup { Always, Overworld, Interior }
+public class RenderGroupSubscriber : MonoBehaviour { public RenderGroup Group; }
 
 /// <summary>Draws a mesh many times; the stand-in only holds its settings.</summary>
 public class InstanceRenderer : MonoBehaviour

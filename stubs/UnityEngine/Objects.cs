@@ -120,6 +120,7 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject?.name ?? base.name; set { if (gameObject != null) gameObject.name = value; else base.name = value; } }
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }
+        public bool CompareTag(string t) => gameObject.tag == t;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public bool TryGetComponent<T>(out T c) => gameObject.TryGetComponent(out c);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
@@ -203,12 +204,22 @@ namespace UnityEngine
         public Vector3 up => rotation * Vector3.up;
         public Vector3 right => rotation * Vector3.right;
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
+        public void LookAt(Vector3 target, Vector3 worldUp) => rotation = Quaternion.LookRotation(target - position, worldUp);
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Transform Find(string n) => _children.FirstOrDefault(c => c.name == n);
         public System.Collections.IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();
     }
+
+    /// <summary>Colliders keep only their shapes: the stand-in runs no physics.</summary>
+    public class Collider : Component { public bool enabled { get; set; } = true; public bool isTrigger { get; set; } }
+    public class BoxCollider : Collider { public Vector3 center { get; set; } public Vector3 size { get; set; } = Vector3.one; }
+    public class SphereCollider : Collider { public Vector3 center { get; set; } public float radius { get; set; } = 0.5f; }
+    public class CapsuleCollider : Collider { public Vector3 center { get; set; } public float radius { get; set; } = 0.5f; public float height { get; set; } = 2f; public int direction { get; set; } = 1; }
+    public class MeshCollider : Collider { public Mesh sharedMesh { get; set; } }
+    public class Rigidbody : Component { }
+    public class CanvasGroup : Behaviour { public float alpha { get; set; } = 1f; }
 
     public static class Time
     {
@@ -250,13 +261,20 @@ namespace UnityEngine
     {
         public int width, height;
         public int refreshRate;
+        public RefreshRate refreshRateRatio;
+    }
+
+    public struct RefreshRate
+    {
+        public uint numerator, denominator;
+        public double value => denominator == 0 ? 0 : (double)numerator / denominator;
     }
 
     public static class Screen
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
+        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
     }
 
     [AttributeUsage(AttributeTargets.Field)]

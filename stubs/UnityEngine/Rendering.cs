@@ -81,6 +81,7 @@ namespace UnityEngine.Rendering
         public void SetRenderTarget(RenderTargetIdentifier t) => Commands.Add("SetRenderTarget");
         public void SetRenderTarget(RenderTargetIdentifier t, RenderTargetIdentifier depth) => Commands.Add("SetRenderTarget");
         public void SetRenderTarget(RenderTargetIdentifier[] t, RenderTargetIdentifier depth) => Commands.Add("SetRenderTarget");
+        public void SetRenderTarget(RenderTargetIdentifier t, int mip, CubemapFace face, int depthSlice) => Commands.Add("SetRenderTarget");
         public void ClearRenderTarget(bool depth, bool color, Color c) => Commands.Add("ClearRenderTarget");
         public void ClearRenderTarget(bool depth, bool color, Color c, float d) => Commands.Add("ClearRenderTarget");
         public void Blit(RenderTargetIdentifier a, RenderTargetIdentifier b) => Commands.Add("Blit");
@@ -104,6 +105,37 @@ namespace UnityEngine.Rendering
         public void SetComputeBufferParam(ComputeShader s, int kernel, int id, ComputeBuffer b) => Commands.Add("SetComputeBufferParam");
         public void EnableShaderKeyword(string k) => Commands.Add("EnableShaderKeyword");
         public void DisableShaderKeyword(string k) => Commands.Add("DisableShaderKeyword");
+    }
+
+    public struct AsyncGPUReadbackRequest
+    {
+        private readonly Array _data;
+        internal AsyncGPUReadbackRequest(Array data) { _data = data; }
+        public bool hasError => _data == null;
+        public bool done => true;
+        public Unity.Collections.NativeArray<T> GetData<T>() where T : struct
+        {
+            var bytes = new byte[Buffer.ByteLength(_data)];
+            Buffer.BlockCopy(_data, 0, bytes, 0, bytes.Length);
+            var items = new T[bytes.Length / System.Runtime.InteropServices.Marshal.SizeOf<T>()];
+            System.Runtime.InteropServices.MemoryMarshal.Cast<byte, T>(bytes).Slice(0, items.Length).CopyTo(items);
+            return new Unity.Collections.NativeArray<T>(items, Unity.Collections.Allocator.Temp);
+        }
+    }
+
+    /// <summary>Reads back at once: a buffer gives the bytes written into it; a texture, which the stand-in device never draws into,
+    /// gives zeroed texels of its mip's size.</summary>
+    public static class AsyncGPUReadback
+    {
+        public static AsyncGPUReadbackRequest Request(ComputeBuffer b, Action<AsyncGPUReadbackRequest> callback) => Done(new AsyncGPUReadbackRequest(b.Bytes()), callback);
+        public static AsyncGPUReadbackRequest Request(Texture t, int mip, Action<AsyncGPUReadbackRequest> callback) => Request(t, mip, TextureFormat.RGBAFloat, callback);
+        public static AsyncGPUReadbackRequest Request(Texture t, int mip, TextureFormat format, Action<AsyncGPUReadbackRequest> callback)
+        {
+            int w = Math.Max(1, t.width >> mip), h = Math.Max(1, t.height >> mip);
+            int texel = format switch { TextureFormat.RGBAFloat => 16, TextureFormat.RGFloat or TextureFormat.RGBAHalf => 8, TextureFormat.R8 or TextureFormat.Alpha8 => 1, TextureFormat.RHalf => 2, _ => 4 };
+            return Done(new AsyncGPUReadbackRequest(mip < t.mipmapCount || mip == 0 ? new byte[w * h * texel] : null), callback);
+        }
+        private static AsyncGPUReadbackRequest Done(AsyncGPUReadbackRequest r, Action<AsyncGPUReadbackRequest> callback) { callback?.Invoke(r); return r; }
     }
 
     public static class GraphicsSettings
@@ -226,6 +258,30 @@ namespace UnityEngine
         public Vector2 GetTextureScale(int id) => _values.TryGetValue(-id, out var v) && v is Vector4 s ? new Vector2(s.x, s.y) : Vector2.one;
         public Vector2 GetTextureOffset(int id) => _values.TryGetValue(-id, out var v) && v is Vector4 s ? new Vector2(s.z, s.w) : Vector2.zero;
         public void SetTextureScale(int id, Vector2 s) { var o = GetTextureOffset(id); _values[-id] = new Vector4(s.x, s.y, o.x, o.y); }
+        public void SetTextureOffset(int id, Vector2 o) { var s = GetTextureScale(id); _values[-id] = new Vector4(s.x, s.y, o.x, o.y); }
+        public bool HasInteger(int id) => HasProperty(id);
+        public int GetInteger(int id) => (int)GetFloat(id);
+        public void SetInteger(int id, int v) => _values[id] = (float)v;
+        public void SetFloatArray(int id, List<float> v) => SetFloatArray(id, v.ToArray());
+        public void GetFloatArray(int id, List<float> v) { v.Clear(); if (_values.TryGetValue(id, out var a) && a is float[] f) v.AddRange(f); }
+        public void GetTexturePropertyNameIDs(List<int> ids)
+        {
+            ids.Clear();
+            if (shader != null) ids.AddRange(shader.Properties.Where(p => p.Type == ShaderPropertyType.Texture).Select(p => Shader.PropertyToID(p.Name)));
+            ids.AddRange(_values.Where(kv => kv.Value is Texture && kv.Key > 0 && !ids.Contains(kv.Key)).Select(kv => kv.Key));
+        }
+        /// <summary>A checksum of the shader, keywords and property values, which changes when any of them does.</summary>
+        public int ComputeCRC()
+        {
+            unchecked
+            {
+                uint h = (uint)(shader?.name ?? "").Length * 16777619u;
+                foreach (char c in shader?.name ?? "") h = (h ^ c) * 16777619u;
+                foreach (var k in _keywords.OrderBy(k => k, StringComparer.Ordinal)) foreach (char c in k) h = (h ^ c) * 16777619u;
+                foreach (var kv in _values.OrderBy(kv => kv.Key)) h = (h ^ (uint)kv.Key ^ (uint)(kv.Value is Object o ? o.GetInstanceID() : kv.Value?.GetHashCode() ?? 0)) * 16777619u;
+                return (int)h;
+            }
+        }
         public void SetFloat(int id, float v) => _values[id] = v;
         public void SetFloat(string n, float v) => SetFloat(Shader.PropertyToID(n), v);
         public void SetInt(int id, int v) => _values[id] = (float)v;
@@ -268,6 +324,13 @@ namespace UnityEngine
         public float GetFloat(int id) => _values.TryGetValue(id, out var v) && v is float f ? f : 0f;
         public Vector4 GetVector(int id) => _values.TryGetValue(id, out var v) && v is Vector4 f ? f : default;
         public Texture GetTexture(int id) => _values.TryGetValue(id, out var v) ? v as Texture : null;
+        public Color GetColor(int id) => _values.TryGetValue(id, out var v) && v is Vector4 c ? (Color)c : default;
+        public void SetInteger(int id, int v) => _values[id] = v;
+        public void SetFloatArray(int id, List<float> v) => SetFloatArray(id, v.ToArray());
+        public bool HasFloat(int id) => _values.TryGetValue(id, out var v) && v is float;
+        public bool HasColor(int id) => _values.TryGetValue(id, out var v) && v is Vector4;
+        public bool HasVector(int id) => _values.TryGetValue(id, out var v) && v is Vector4;
+        public bool HasTexture(int id) => _values.TryGetValue(id, out var v) && v is Texture;
     }
 
     public class Texture : Object
@@ -275,7 +338,9 @@ namespace UnityEngine
         public virtual int width { get; set; }
         public virtual int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public TextureWrapMode wrapMode { get; set; }
+        public TextureWrapMode wrapMode { get => wrapModeU; set { wrapModeU = value; wrapModeV = value; } }
+        public TextureWrapMode wrapModeU { get; set; }
+        public TextureWrapMode wrapModeV { get; set; }
         public int anisoLevel { get; set; } = 1;
         public int mipmapCount { get; set; } = 1;
         public virtual bool isReadable { get; set; } = true;
@@ -335,6 +400,26 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
+    public struct RenderTextureDescriptor
+    {
+        public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat, int depthBufferBits, int mipCount)
+        {
+            this.width = width; this.height = height; this.colorFormat = colorFormat; this.depthBufferBits = depthBufferBits; this.mipCount = mipCount;
+            dimension = TextureDimension.Tex2D; volumeDepth = 1; useMipMap = mipCount != 1; autoGenerateMips = true; sRGB = false; msaaSamples = 1;
+        }
+        public int width { get; set; }
+        public int height { get; set; }
+        public RenderTextureFormat colorFormat { get; set; }
+        public int depthBufferBits { get; set; }
+        public int mipCount { get; set; }
+        public TextureDimension dimension { get; set; }
+        public int volumeDepth { get; set; }
+        public bool useMipMap { get; set; }
+        public bool autoGenerateMips { get; set; }
+        public bool sRGB { get; set; }
+        public int msaaSamples { get; set; }
+    }
+
     public class RenderTexture : Texture
     {
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
@@ -343,6 +428,9 @@ namespace UnityEngine
         { this.width = width; this.height = height; this.depth = depth; this.format = format; }
         public RenderTexture(int width, int height, int depth, GraphicsFormat format)
         { this.width = width; this.height = height; this.depth = depth; graphicsFormat = format; }
+        public RenderTexture(RenderTextureDescriptor d) : this(d.width, d.height, d.depthBufferBits, d.colorFormat)
+        { dimension = d.dimension; volumeDepth = d.volumeDepth; useMipMap = d.useMipMap; autoGenerateMips = d.autoGenerateMips; mipmapCount = d.useMipMap ? d.mipCount : 1; }
+        public void GenerateMips() { }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
         public bool enableRandomWrite { get; set; }
@@ -376,6 +464,7 @@ namespace UnityEngine
         public int stride { get; }
         public string name { get; set; }
         public bool IsValid() => _data != null;
+        internal byte[] Bytes() => (byte[])_data?.Clone();
         public void Release() => _data = null;
         public void Dispose() => Release();
         public void SetData(Array data) => BufferCopy.Into(_data, data, 0, 0, data.Length, stride);
@@ -454,6 +543,15 @@ namespace UnityEngine
         public void SetVector(int id, Vector4 v) { }
         public void SetMatrix(int id, Matrix4x4 v) { }
         public void SetFloats(int id, params float[] v) { }
+        public void SetVectorArray(int id, Vector4[] v) { }
+        public void SetVectorArray(string n, Vector4[] v) { }
+        public void SetBuffer(int kernel, string n, ComputeBuffer b) { }
+        public void SetBuffer(int kernel, string n, GraphicsBuffer b) { }
+        public void SetTexture(int kernel, string n, Texture t) { }
+        public void SetFloat(string n, float v) { }
+        public void SetInt(string n, int v) { }
+        public void SetVector(string n, Vector4 v) { }
+        public void SetMatrix(string n, Matrix4x4 v) { }
         public void GetKernelThreadGroupSizes(int kernel, out uint x, out uint y, out uint z) { x = 64; y = 1; z = 1; }
         public void Dispatch(int kernel, int x, int y, int z) { }
         public void EnableKeyword(string k) { }
@@ -618,6 +716,28 @@ namespace UnityEngine
             _layout = layout; if (_vertices.Length != count) _vertices = new Vector3[count];
         }
         public VertexAttributeDescriptor[] GetVertexAttributes() => _layout;
+        // Without a layout of its own, a mesh holds the attributes whose arrays are filled, as 32-bit floats, in one stream.
+        private VertexAttributeDescriptor[] Layout() => _layout.Length > 0 ? _layout : new[]
+        {
+            (VertexAttribute.Position, _vertices.Length, 3), (VertexAttribute.Normal, _normals.Length, 3), (VertexAttribute.Tangent, _tangents.Length, 4),
+            (VertexAttribute.Color, _colors.Length, 4), (VertexAttribute.TexCoord0, _uv.Length, 2), (VertexAttribute.TexCoord1, _uv2.Length, 2),
+        }.Where(a => a.Item2 > 0).Select(a => new VertexAttributeDescriptor(a.Item1, a.Item1 == VertexAttribute.Color ? VertexAttributeFormat.UNorm8 : VertexAttributeFormat.Float32, a.Item3)).ToArray();
+        private static int Size(VertexAttributeDescriptor d) => d.dimension * (d.format switch
+        {
+            VertexAttributeFormat.Float32 or VertexAttributeFormat.UInt32 or VertexAttributeFormat.SInt32 => 4,
+            VertexAttributeFormat.Float16 or VertexAttributeFormat.UNorm16 or VertexAttributeFormat.SNorm16 or VertexAttributeFormat.UInt16 or VertexAttributeFormat.SInt16 => 2,
+            _ => 1,
+        });
+        public bool HasVertexAttribute(VertexAttribute a) => Layout().Any(d => d.attribute == a);
+        public int GetVertexAttributeStream(VertexAttribute a) => Layout().Where(d => d.attribute == a).Select(d => d.stream).DefaultIfEmpty(-1).First();
+        public VertexAttributeFormat GetVertexAttributeFormat(VertexAttribute a) => Layout().First(d => d.attribute == a).format;
+        public int GetVertexAttributeDimension(VertexAttribute a) => Layout().First(d => d.attribute == a).dimension;
+        public int GetVertexAttributeOffset(VertexAttribute a)
+        {
+            var layout = Layout(); int at = Array.FindIndex(layout, d => d.attribute == a);
+            return at < 0 ? -1 : layout.Take(at).Where(d => d.stream == layout[at].stream).Sum(Size);
+        }
+        public int GetVertexBufferStride(int stream) => Layout().Where(d => d.stream == stream).Sum(Size);
         public void SetVertexBufferData<T>(T[] data, int dataStart, int meshStart, int count, int stream = 0, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct { }
         public void SetVertexBufferData<T>(List<T> data, int dataStart, int meshStart, int count, int stream = 0, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct { }
         public void SetVertexBufferData<T>(Unity.Collections.NativeArray<T> data, int dataStart, int meshStart, int count, int stream = 0, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct { }
@@ -692,8 +812,11 @@ namespace UnityEngine
         public void ForceLOD(int index) { }
     }
 
+    public enum CameraType { Game = 1, SceneView = 2, Preview = 4, VR = 8, Reflection = 16 }
+
     public class Camera : Behaviour
     {
+        public CameraType cameraType { get; set; } = CameraType.Game;
         public delegate void CameraCallback(Camera cam);
         public static CameraCallback onPreCull;
         public static CameraCallback onPreRender;
@@ -847,7 +970,26 @@ namespace UnityEngine
         public static void CopyTexture(Texture src, Texture dst) { }
         public static void CopyTexture(Texture src, int srcElement, int srcMip, Texture dst, int dstElement, int dstMip) { }
         public static void CopyTexture(Texture src, int srcElement, Texture dst, int dstElement) { }
+        public static void CopyTexture(Texture src, int srcElement, int srcMip, int srcX, int srcY, int srcWidth, int srcHeight, Texture dst, int dstElement, int dstMip, int dstX, int dstY) { }
         public static void ExecuteCommandBuffer(CommandBuffer b) { }
+    }
+
+    public enum CubemapFace { Unknown = -1, PositiveX, NegativeX, PositiveY, NegativeY, PositiveZ, NegativeZ }
+
+    /// <summary>The stand-in device has no projection flip: the matrix is handed back as it is.</summary>
+    public static class GL
+    {
+        public static Matrix4x4 GetGPUProjectionMatrix(Matrix4x4 proj, bool renderIntoTexture) => proj;
+    }
+
+    /// <summary>The layers of the game's project: the engine's built-in ones and those the game names.</summary>
+    public static class LayerMask
+    {
+        private static readonly string[] Names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "effect", "piece", "terrain", "static_solid", "Default_small",
+            "character", "item", "vehicle", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "" };
+        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? Names[layer] : "";
+        public static int NameToLayer(string name) => string.IsNullOrEmpty(name) ? -1 : Array.IndexOf(Names, name);
+        public static int GetMask(params string[] names) => names.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | 1 << l);
     }
 
     public static class QualitySettings
@@ -929,16 +1071,27 @@ namespace UnityEngine
     public struct GradientColorKey { public Color color; public float time; public GradientColorKey(Color c, float t) { color = c; time = t; } }
     public struct GradientAlphaKey { public float alpha; public float time; public GradientAlphaKey(float a, float t) { alpha = a; time = t; } }
 
+    public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
+    public class ParticleSystemRenderer : Renderer { }
+
     public sealed class ParticleSystem : Component
     {
         public struct MinMaxGradient
         {
-            public MinMaxGradient(Color c) { color = c; gradient = null; }
-            public MinMaxGradient(Gradient g) { color = Color.white; gradient = g; }
+            public MinMaxGradient(Color c) { mode = ParticleSystemGradientMode.Color; color = c; gradient = null; colorMin = c; colorMax = c; gradientMin = null; gradientMax = null; }
+            public MinMaxGradient(Gradient g) : this(Color.white) { mode = ParticleSystemGradientMode.Gradient; gradient = g; }
+            public MinMaxGradient(Color min, Color max) : this(min) { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; }
+            public ParticleSystemGradientMode mode { get; set; }
             public Color color { get; set; }
             public Gradient gradient { get; set; }
+            public Color colorMin { get; set; }
+            public Color colorMax { get; set; }
+            public Gradient gradientMin { get; set; }
+            public Gradient gradientMax { get; set; }
         }
         public struct MainModule { public MinMaxGradient startColor { get; set; } }
+        public struct ColorOverLifetimeModule { public bool enabled { get; set; } public MinMaxGradient color { get; set; } }
+        public ColorOverLifetimeModule colorOverLifetime { get; set; }
         public MainModule main { get; } = new MainModule();
         public bool isPlaying { get; set; }
     }
