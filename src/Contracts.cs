@@ -91,6 +91,7 @@ namespace FarLands
     public interface IEasedTile
     {
         TileKey Key { get; }
+        TerrainTile Tile { get; }
         bool Morphing { get; }
         float PrepareMorph(TerrainTile other, bool toOther);
         void ApplyMorphStart();

@@ -603,7 +603,7 @@ internal sealed class FarTerrain : IDisposable
             _near = near;
             // Views the coverage no longer wants are returned by Want and go back to the spare
             // stack.
-            HashSet<TileKey> all = TileGrid.Select(_wantedX, _wantedZ, distance, detail, near, _nearX, _nearZ);
+            List<TileKey> all = TileGrid.Select(_wantedX, _wantedZ, distance, detail, near, _nearX, _nearZ);
             foreach (TileView view in _coverage.Want(all))
             {
                 Release(view);

@@ -48,7 +48,7 @@ internal sealed class ForestCulling : IDisposable
     }
 
     public void Run(InstanceBuffer objects, in Impostors impostors, ModelLayer models, float modelDistance,
-        Plane[] planes, Vector3 p, float distance, FarSurface surface, LoadedZoneMask mask, bool ignoreMask)
+        Plane[] planes, Vector3 p, float distance, FarSurface surface, LoadedZoneMask mask, bool ignoreMask = false)
     {
         // Each plane is packed as (normal, distance) for the shader.
         for (int i = 0; i < 6; i++) _planes[i] = new(planes[i].normal.x, planes[i].normal.y, planes[i].normal.z, planes[i].distance);

@@ -86,7 +86,7 @@ public sealed class ImpostorDrawer : System.IDisposable
         block.SetTexture(AlbedoSnowId, atlas.AlbedoSnow);
         block.SetVector(SnowId, new Vector4(85f, 100f, 0f, 0f));  // the seasons module's own snow thresholds
         block.SetVector(BoundsId, new Vector4(atlas.Center.x, atlas.Center.y, atlas.Center.z, atlas.Radius));
-        block.SetFloat(FramesId, ImpostorBaker.Frames);
+        block.SetFloat(FramesId, ImpostorMath.Frames);
         block.SetFloat(AtlasSizeId, atlas.Size);
         // Blending is on when the setting has not been created yet or is switched on, and off only
         // when it exists and is false.

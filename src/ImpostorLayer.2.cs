@@ -77,7 +77,7 @@ internal sealed class ImpostorLayer : System.IDisposable
     public bool Put(TileKey key, TreeInstance[] instances) => _objects.Put(key, instances);
     public void Remove(TileKey key) => _objects.Remove(key);
 
-    public void Cull(Plane[] planes, Vector3 p, float distance, FarSurface surface, LoadedZoneMask mask, ModelLayer models, float modelDistance, float[] reach, bool ignoreMask)
+    public void Cull(Plane[] planes, Vector3 p, float distance, FarSurface surface, LoadedZoneMask mask, ModelLayer models, float modelDistance, float[] reach, bool ignoreMask = false)
     {
         for (int i = 0; i < _types.Count; ++i)
         {

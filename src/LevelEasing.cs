@@ -213,7 +213,7 @@ namespace FarLands
             // when the budget is already spent.
             do
             {
-                _unfolds[_preloaded++].tile.ApplyMorphStart();
+                _unfolds[_preloaded++].edit.ApplyMorphStart();
                 if (_preloaded >= _unfolds.Count)
                     break;
             }

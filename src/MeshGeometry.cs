@@ -44,6 +44,12 @@ namespace FarLands
       return g != null;
     }
 
+    /// <summary>Drops one sub-mesh's cached geometry, so a later read reads it again.</summary>
+    public static void Forget(Mesh mesh, int subMesh)
+    {
+      Cache.Remove((mesh, subMesh));
+    }
+
     public static void Clear()
     {
       Cache.Clear();

@@ -272,12 +272,13 @@ internal sealed class ModelLayer : IDisposable
         _offsets.SetData(_offsetData);
     }
 
-    public void Draw(Camera camera, FarSurface surface)
+    public void Draw(Camera camera, FarSurface surface, System.Predicate<int> hidden = null)
     {
         Follow();
         Shader.SetGlobalFloat(HideId, surface.Hide);
         for (var part = 0; part < _parts.Length; part++)
         {
+            if (hidden != null && hidden(_parts[part].Kind)) continue;
             var parameters = new RenderParams(_looks[part].Copy)
             {
                 camera = camera,

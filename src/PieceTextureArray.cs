@@ -33,6 +33,7 @@ namespace FarLands
         RenderTexture _array;
         readonly List<Texture> _sources = new List<Texture>();
         readonly Dictionary<Texture, int> _layerOf = new Dictionary<Texture, int>();
+        readonly Stack<int> _free = new Stack<int>();
         readonly CommandBuffer _commands = new CommandBuffer { name = "FarLands far pieces' texture layers" };
 
         public PieceTextureArray(Shader slice) => _slice = new Material(slice) { hideFlags = HideFlags.HideAndDontSave };
@@ -58,15 +59,29 @@ namespace FarLands
             // white texture that a null source becomes.
             if (_layerOf.TryGetValue(source, out int layer)) return layer;
             bool white = source.wrapModeU == TextureWrapMode.Repeat && source.wrapModeV == TextureWrapMode.Repeat;
-            if (!(source is Texture2D) || (!white && source != (Texture)Texture2D.whiteTexture) || _sources.Count == MaxLayers) return -1;
-            // Growing before adding keeps the new layer's index below the array's depth.
-            if (_array == null || _sources.Count == _array.volumeDepth) Grow();
-            layer = _sources.Count;
-            _sources.Add(source);
+            if (!(source is Texture2D) || (!white && source != (Texture)Texture2D.whiteTexture) || (_sources.Count == MaxLayers && _free.Count == 0)) return -1;
+            if (_free.Count > 0)
+                _sources[layer = _free.Pop()] = source;
+            else
+            {
+                // Growing before adding keeps the new layer's index below the array's depth.
+                if (_array == null || _sources.Count == _array.volumeDepth) Grow();
+                layer = _sources.Count;
+                _sources.Add(source);
+            }
             _layerOf[source] = layer;
             // Only the new layer is drawn, because Grow's copy carried the earlier ones over.
             Draw(layer, layer + 1);
             return layer;
+        }
+
+        /// <summary>Gives a layer back: its source is forgotten and the next new texture is baked into it.</summary>
+        public void Free(int layer)
+        {
+            if (layer < 0 || layer >= _sources.Count || _sources[layer] == null) return;
+            _layerOf.Remove(_sources[layer]);
+            _sources[layer] = null;
+            _free.Push(layer);
         }
 
         /// <summary>Recreates a released array and bakes every layer back into it from its source.</summary>
@@ -117,6 +132,7 @@ namespace FarLands
             for (int layer = from; layer < to; layer++)
             {
                 Texture source = _sources[layer];
+                if (source == null) continue;
                 _commands.SetGlobalTexture(SourceId, source);
                 // For a 1024-pixel source, mip 0 (256) samples level 2 and mip 3 (32) samples
                 // level 5. A source of 256 or smaller samples level 0 at mip 0.
@@ -148,6 +164,7 @@ namespace FarLands
             UnityEngine.Object.Destroy(_slice);
             _sources.Clear();
             _layerOf.Clear();
+            _free.Clear();
         }
     }
 }

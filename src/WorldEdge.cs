@@ -30,5 +30,14 @@ namespace FarLands
             // A smaller edge on the material is raised to MinRadius.
             return Mathf.Max(MinRadius, material.GetFloat(WaterEdge));
         }
+
+        // The box that far draws are culled against: the world out to its edge, as tall as it is wide.
+        public static Bounds DrawBounds()
+        {
+            float radius = Radius();
+            if (float.IsNaN(radius))
+                radius = MinRadius;
+            return new Bounds(Vector3.zero, Vector3.one * (radius * 2f));
+        }
     }
 }

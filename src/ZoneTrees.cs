@@ -79,24 +79,24 @@ namespace FarLands
         public static List<ZDO>[] Sectors() => (List<ZDO>[])SectorsField.GetValue(ZDOMan.instance);
 
         /// <summary>Whether this zone is resting on saved trees.</summary>
-        public bool Standing(List<ZDO>[] sectors, Vector2s zone, bool all = false)
+        public bool Standing(List<ZDO>[] sectors, Vector2s zone, bool full = false)
         {
             var placed = Of(sectors, zone);
             // The count takes only ZDOs whose Created is false and stops at the first; true means
             // the bucket is non-empty yet holds none of them.
-            return placed is { Count: > 0 } && Count(placed, all, false, 1) == 0;
+            return placed is { Count: > 0 } && Count(placed, full, false, 1) == 0;
         }
 
         /// <summary>
         /// The saved ZDOs on the zone's sector, counted without reading them.
         ///
-        /// `made` decides which half of the saves counts: the created ones or the others.
+        /// `forVector` decides which half of the saves counts: the created ones or the others.
         /// </summary>
-        public int Count(List<ZDO>[] sectors, Vector2s zone, bool all, bool made)
+        public int Count(List<ZDO>[] sectors, Vector2s zone, bool full, bool forVector)
         {
             var placed = Of(sectors, zone);
             // A sector outside the table counts 0.
-            return placed is null ? 0 : Count(placed, all, made, int.MaxValue);
+            return placed is null ? 0 : Count(placed, full, forVector, int.MaxValue);
         }
 
         private static List<ZDO> Of(List<ZDO>[] sectors, Vector2s zone)

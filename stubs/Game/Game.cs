@@ -92,9 +92,10 @@ public class ZDOMan
     public static ZDOMan instance;
     public Action<ZDO> m_onZDODestroyed;
     public readonly Dictionary<ZDOID, ZDO> Objects = new Dictionary<ZDOID, ZDO>();
-    readonly List<ZDO> _portals = new List<ZDO>();
+    readonly Dictionary<ZoneSystem.SectorIndex, List<ZDO>> _portals = new Dictionary<ZoneSystem.SectorIndex, List<ZDO>>();
     public ZDO GetZDO(ZDOID id) => Objects.TryGetValue(id, out var z) ? z : null;
-    public List<ZDO> GetPortals() => _portals;
+    /// <summary>The portal objects, by the sector they stand in.</summary>
+    public Dictionary<ZoneSystem.SectorIndex, List<ZDO>> GetPortals() => _portals;
     public void FindSectorObjects(Vector2s sector, int area, int distantArea, List<ZDO> objects, List<ZDO> distantObjects = null)
     {
         foreach (var z in Objects.Values)

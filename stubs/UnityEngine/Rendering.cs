@@ -128,6 +128,7 @@ namespace UnityEngine.Rendering
     public static class AsyncGPUReadback
     {
         public static AsyncGPUReadbackRequest Request(ComputeBuffer b, Action<AsyncGPUReadbackRequest> callback) => Done(new AsyncGPUReadbackRequest(b.Bytes()), callback);
+        public static AsyncGPUReadbackRequest Request(GraphicsBuffer b, Action<AsyncGPUReadbackRequest> callback) => Done(new AsyncGPUReadbackRequest(b.Bytes()), callback);
         public static AsyncGPUReadbackRequest Request(Texture t, int mip, Action<AsyncGPUReadbackRequest> callback) => Request(t, mip, TextureFormat.RGBAFloat, callback);
         public static AsyncGPUReadbackRequest Request(Texture t, int mip, TextureFormat format, Action<AsyncGPUReadbackRequest> callback)
         {
@@ -528,6 +529,7 @@ namespace UnityEngine
         public void SetData(Array data, int managedStart, int bufferStart, int count) => BufferCopy.Into(_data, data, managedStart, bufferStart, count, stride);
         public void SetData<T>(List<T> data) where T : struct => SetData(data.ToArray());
         public void GetData(Array data) => BufferCopy.From(_data, data, 0, 0, data.Length, stride);
+        internal byte[] Bytes() => (byte[])_data?.Clone();
     }
 
     public sealed class ComputeShader : Object
