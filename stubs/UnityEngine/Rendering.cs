@@ -1020,6 +1020,14 @@ namespace UnityEngine
         public static Material skybox { get; set; }
     }
 
+    /// <summary>Frame timings; nothing is measured without a GPU, so none is ever latest.</summary>
+    public static class FrameTimingManager
+    {
+        public static void CaptureFrameTimings() { }
+        public static uint GetLatestTimings(uint count, FrameTiming[] timings) => 0;
+    }
+    public struct FrameTiming { public double gpuFrameTime; }
+
     public static class SystemInfo
     {
         public static GraphicsDeviceType graphicsDeviceType { get; set; } = GraphicsDeviceType.Null;
