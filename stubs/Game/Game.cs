@@ -93,7 +93,16 @@ public class ZDOMan
     public Action<ZDO> m_onZDODestroyed;
     public readonly Dictionary<ZDOID, ZDO> Objects = new Dictionary<ZDOID, ZDO>();
     readonly Dictionary<ZoneSystem.SectorIndex, List<ZDO>> _portals = new Dictionary<ZoneSystem.SectorIndex, List<ZDO>>();
+    List<ZDO>[] m_objectsBySector = new List<ZDO>[512 * 512];
     public ZDO GetZDO(ZDOID id) => Objects.TryGetValue(id, out var z) ? z : null;
+    /// <summary>Adds a saved object, in its sector's bucket as well, as a loaded world holds it.</summary>
+    public ZDO Add(ZDO zdo)
+    {
+        Objects[zdo.m_uid] = zdo;
+        uint sector = ZoneSystem.SectorToIndex(zdo.GetSector()).Sector;
+        if (sector < m_objectsBySector.Length) (m_objectsBySector[sector] ??= new List<ZDO>()).Add(zdo);
+        return zdo;
+    }
     /// <summary>The portal objects, by the sector they stand in.</summary>
     public Dictionary<ZoneSystem.SectorIndex, List<ZDO>> GetPortals() => _portals;
     public void FindSectorObjects(Vector2s sector, int area, int distantArea, List<ZDO> objects, List<ZDO> distantObjects = null)

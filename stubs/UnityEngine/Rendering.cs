@@ -1052,7 +1052,16 @@ namespace UnityEngine
         public readonly Dictionary<string, Object> Assets = new Dictionary<string, Object>();
         public static AssetBundle LoadFromMemory(byte[] data) => data == null || data.Length == 0 ? null : new AssetBundle();
         public static AssetBundle LoadFromFile(string path) => System.IO.File.Exists(path) ? new AssetBundle() : null;
-        public T LoadAsset<T>(string name) where T : Object => Assets.TryGetValue(name, out var o) ? o as T : null;
+        /// <summary>The stand-in reads no bundle format: an asset it does not hold is a blank one of the asked type.</summary>
+        public T LoadAsset<T>(string name) where T : Object
+        {
+            if (!Assets.TryGetValue(name, out var o) && typeof(T).GetConstructor(Type.EmptyTypes) != null)
+            {
+                Assets[name] = o = (Object)Activator.CreateInstance(typeof(T));
+                o.name = name;
+            }
+            return o as T;
+        }
         public T[] LoadAllAssets<T>() where T : Object => Assets.Values.OfType<T>().ToArray();
         public string[] GetAllAssetNames() => Assets.Keys.ToArray();
         public void Unload(bool unloadAllLoadedObjects) { }
