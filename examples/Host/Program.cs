@@ -31,6 +31,21 @@ camera.transform.position = new Vector3(0f, 60f, 0f);
 var lod = new GameObject("_TerrainLod").AddComponent<TerrainLod>();
 typeof(TerrainLod).GetField("m_material", BindingFlags.NonPublic | BindingFlags.Instance)
     .SetValue(lod, new Material(Shader.Find("Standard")));
+// One kind of tree in the forest: a trunk of eight corners on a root with TreeBase.
+var tree = new GameObject("Beech1");
+tree.AddComponent<TreeBase>();
+var trunk = new GameObject("trunk");
+trunk.transform.SetParent(tree.transform, false);
+var box = new Mesh { name = "trunk" };
+box.vertices = new[] { new Vector3(-1, 0, -1), new Vector3(1, 0, -1), new Vector3(1, 0, 1), new Vector3(-1, 0, 1),
+    new Vector3(-1, 12, -1), new Vector3(1, 12, -1), new Vector3(1, 12, 1), new Vector3(-1, 12, 1) };
+box.triangles = new[] { 0, 4, 5, 0, 5, 1, 1, 5, 6, 1, 6, 2, 2, 6, 7, 2, 7, 3, 3, 7, 4, 3, 4, 0, 4, 7, 6, 4, 6, 5 };
+trunk.AddComponent<MeshFilter>().sharedMesh = box;
+trunk.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "bark" };
+ZNetScene.instance = new GameObject("_ZNetScene").AddComponent<ZNetScene>();
+ZNetScene.instance.m_prefabs.Add(tree);
+ZoneSystem.instance.m_vegetation.Add(new ZoneSystem.ZoneVegetation
+    { m_name = "Beech1", m_prefab = tree, m_biome = Heightmap.Biome.Meadows, m_min = 2, m_max = 8 });
 for (int x = -2; x <= 2; x++)
     for (int z = -2; z <= 2; z++)
         ZoneSystem.instance.Load(new Vector2s(x, z));

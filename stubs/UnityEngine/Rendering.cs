@@ -554,7 +554,9 @@ namespace UnityEngine
         public void SetInt(string n, int v) { }
         public void SetVector(string n, Vector4 v) { }
         public void SetMatrix(string n, Matrix4x4 v) { }
-        public void GetKernelThreadGroupSizes(int kernel, out uint x, out uint y, out uint z) { x = 64; y = 1; z = 1; }
+        /// <summary>The kernels' thread-group width: the stand-in compiles nothing, so it is the width the plug-in's shaders are built with.</summary>
+        public uint ThreadGroupWidth { get; set; } = 32;
+        public void GetKernelThreadGroupSizes(int kernel, out uint x, out uint y, out uint z) { x = ThreadGroupWidth; y = 1; z = 1; }
         public void Dispatch(int kernel, int x, int y, int z) { }
         public void EnableKeyword(string k) { }
         public void DisableKeyword(string k) { }
