@@ -28,8 +28,9 @@ internal static class BetterContinentsLink
         // The first read runs Bind, and a call that once threw makes Present false for good.
         get { Bind(); return s_mode != null && !s_lost; }
     }
-    public static string Mode => Ask(s_mode, "off");
-    public static float RingScale => Ask(s_ringScale, 1f);
+    // Each reads Present first, so the link is bound before its field is handed to Ask.
+    public static string Mode => Present ? Ask(s_mode, "off") : "off";
+    public static float RingScale => Present ? Ask(s_ringScale, 1f) : 1f;
 
     /// <summary>
     /// Whether Better Continents covers the given game shader.
@@ -37,7 +38,7 @@ internal static class BetterContinentsLink
     public static bool Covers(string gameShader)
     {
         // A missing list, or one lost to an exception, means no shader is covered.
-        var covered = Ask(s_covered, (IReadOnlyList<string>)null);
+        var covered = Present ? Ask(s_covered, (IReadOnlyList<string>)null) : null;
         if (covered == null) return false;
         for (var i = 0; i < covered.Count; i++)
         {

@@ -85,6 +85,20 @@ internal sealed class GlowTypes
             type.InfiniteFuel = fire.m_infiniteFuel;
             type.SecPerFuel = fire.m_secPerFuel;
         }
+        // The beam: the transparent, non-particle mesh part the far pieces leave out, drawn with the
+        // game's own mesh and materials and placed as PieceTypes places a part under the root.
+        foreach (var renderer in prefab.GetComponentsInChildren<MeshRenderer>(true))
+        {
+            var mesh = renderer.GetComponent<MeshFilter>()?.sharedMesh;
+            var materials = System.Array.ConvertAll(renderer.sharedMaterials, m =>
+                m != null && m.renderQueue >= 3000 && m.shader != null
+                && m.shader.name.IndexOf("Particle", System.StringComparison.OrdinalIgnoreCase) < 0 ? m : null);
+            if (mesh == null || System.Array.TrueForAll(materials, m => m == null)) continue;
+            type.BeamMesh = mesh;
+            type.BeamMaterials = materials;
+            type.BeamLocal = Matrix4x4.Scale(root.localScale) * root.worldToLocalMatrix * renderer.transform.localToWorldMatrix;
+            break;
+        }
         return type;
     }
 

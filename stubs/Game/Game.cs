@@ -415,7 +415,7 @@ public class ZoneSystem : MonoBehaviour
         public int m_groupSizeMin = 1, m_groupSizeMax = 1;
         public float m_groupRadius, m_minDistanceFromCenter, m_maxDistanceFromCenter;
         public float m_forestTresholdMin, m_forestTresholdMax = 1f;
-        public string AltBiomeParent = "";
+        public string AltBiomeParent;
     }
 
     public class ZoneLocation

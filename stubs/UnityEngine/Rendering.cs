@@ -188,7 +188,7 @@ namespace UnityEngine
         }
         /// <summary>Shaders known by name; the host or the loaded bundle adds them.</summary>
         public static readonly Dictionary<string, Shader> Known = new Dictionary<string, Shader>();
-        public static Shader Find(string name) => Known.TryGetValue(name, out var s) ? s : null;
+        public static Shader Find(string name) { lock (Known) return Known.TryGetValue(name, out var s) ? s : Known[name] = new Shader { name = name }; }
         private static T Get<T>(int id) { lock (s_globals) return s_globals.TryGetValue(id, out var v) && v is T t ? t : default; }
         private static void Set(int id, object v) { lock (s_globals) s_globals[id] = v; }
         public static void SetGlobalFloat(int id, float v) => Set(id, v);
