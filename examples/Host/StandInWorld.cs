@@ -18,6 +18,7 @@ public static class StandInWorld
     public static readonly EnvSetup Clear = new EnvSetup { m_name = "Clear", m_fogDensityDay = 0.002f, m_fogDensityNight = 0.004f };
     public static readonly EnvSetup Misty = new EnvSetup { m_name = "Misty", m_fogDensityDay = 0.02f, m_fogDensityNight = 0.03f };
     public static EnvSetup Weather = Clear;
+    public const float SeaEdge = 11000f;
     public static readonly Vector3 FarBase = new Vector3(600f, 0f, 40f);
     static uint s_ids;
 
@@ -38,6 +39,7 @@ public static class StandInWorld
         ZRoutedRpc.instance = new ZRoutedRpc();
         ZoneSystem.instance = new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
         EnvMan.instance = new GameObject("_EnvMan").AddComponent<EnvMan>();
+        ClutterSystem.instance = new GameObject("_Clutter").AddComponent<ClutterSystem>();
         ZNetScene.instance = new GameObject("_ZNetScene").AddComponent<ZNetScene>();
         Player.m_localPlayer = new GameObject("Player").AddComponent<Player>();
         MessageHud.instance = new GameObject("MessageHud").AddComponent<MessageHud>();
@@ -48,12 +50,17 @@ public static class StandInWorld
         typeof(TerrainLod).GetField("m_material", Own).SetValue(lod, Material("Custom/Heightmap"));
         if (sea)
         {
-            // The game's sea plane, a flat square at the water's level drawn with the sea shader.
+            // The game's sea plane under the environment, a square at the water's level drawn with
+            // the sea shader, whose edge says where the world's sea ends.
+            var water = new GameObject("WaterPlane");
+            water.transform.SetParent(EnvMan.instance.transform, false);
             var plane = new GameObject("watersurface");
+            plane.transform.SetParent(water.transform, false);
             plane.transform.position = new Vector3(0f, ZoneSystem.instance.m_waterLevel, 0f);
             plane.AddComponent<MeshFilter>().sharedMesh = Column(1f, 0f, 4);
             var material = Material("Custom/Water");
             material.SetFloat("_IsLod", 1f);
+            material.SetFloat("_WaterEdge", SeaEdge);
             plane.AddComponent<MeshRenderer>().sharedMaterial = material;
             plane.AddComponent<Water>();
         }

@@ -1,0 +1,57 @@
+using System;
+using System.IO;
+using BepInEx;
+using FarLands;
+using Xunit;
+
+// The plug-in's statics and the stand-in engine's scene are one per process: the runs take turns.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>One test's run of the plug-in over the stand-in world, in a settings and cache folder of its own.</summary>
+public abstract class PluginRun : IDisposable
+{
+    protected FarLandsPlugin Plugin;
+
+    protected PluginRun()
+    {
+        Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), "farlands-test-" + Guid.NewGuid().ToString("N"));
+    }
+
+    /// <summary>The world, the plug-in made and started by the loader, and its frames until it has loaded.</summary>
+    protected FarLandsPlugin Run(int seed, string settings = null)
+    {
+        StandInWorld.Make(seed);
+        if (settings != null)
+        {
+            Directory.CreateDirectory(Paths.ConfigPath);
+            File.WriteAllText(Path.Combine(Paths.ConfigPath, FarLandsPlugin.Guid + ".cfg"), settings);
+        }
+        Plugin = StandInWorld.Start();
+        StandInWorld.Settle(Plugin);
+        return Plugin;
+    }
+
+    protected object Field(string path) => StandInWorld.Field(Plugin, path);
+
+    protected void Frames(int frames) => StandInWorld.Frames(Plugin, frames);
+
+    /// <summary>Frames until a part has done what is asked, for half a minute of the clock at most.</summary>
+    protected bool Until(Func<bool> done)
+    {
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (!done() && clock.Elapsed.TotalSeconds < 30) Frames(10);
+        return done();
+    }
+
+    protected void Stop()
+    {
+        if (Plugin != null) StandInWorld.Send(Plugin, "OnDestroy");
+        Plugin = null;
+    }
+
+    public void Dispose()
+    {
+        Stop();
+        if (Directory.Exists(Paths.BepInExRootPath)) Directory.Delete(Paths.BepInExRootPath, true);
+    }
+}
