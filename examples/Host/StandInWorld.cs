@@ -71,6 +71,9 @@ public static class StandInWorld
         Vegetation(Prefab<Transform>("rock4_coast", Column(5f, 8f, 16), "Custom/StaticRock"), Heightmap.Biome.Meadows);
         Vegetation(Prefab<Transform>("Fern", Column(0.6f, 2f, 16), "Custom/Vegetation"), Heightmap.Biome.Meadows);
 
+        // A leviathan, which the sea's far rocks may be, but none stands in this world yet.
+        Prefab<Leviathan>("Leviathan", Column(8f, 6f, 16), "Custom/StaticRock");
+
         // The player's pieces: a wall, a floor, a fire pit with its light, and a beacon with a beam.
         var wall = Prefab<WearNTear>("stone_wall_4x2", Column(2f, 4f, 8), "Custom/Piece");
         wall.AddComponent<Piece>();

@@ -57,9 +57,10 @@ public class FarLandTests : PluginRun
     public void TheAirFollowsTheHazeAndGivesTheGamesFogBack()
     {
         Run(23);
-        float game = RenderSettings.fogDensity;
+        // The air's fog is not the weather's own.
+        float air = RenderSettings.fogDensity;
         EnvMan.instance.Step(StandInWorld.Weather, 0f);
-        Assert.NotEqual(RenderSettings.fogDensity, game);
+        Assert.NotEqual(RenderSettings.fogDensity, air);
         FarLandsPlugin.AirHaze.Value = Haze.Clear;
         Frames(60);
         float clear = RenderSettings.fogDensity;
@@ -68,9 +69,9 @@ public class FarLandTests : PluginRun
         Assert.True(RenderSettings.fogDensity > clear, $"{clear} clear, {RenderSettings.fogDensity} thick");
         FarLandsPlugin.AirOn.Value = false;
         Frames(2);
-        float own = RenderSettings.fogDensity;
+        float off = RenderSettings.fogDensity;
         EnvMan.instance.Step(StandInWorld.Weather, 0f);
-        Assert.Equal(RenderSettings.fogDensity, own);
+        Assert.Equal(RenderSettings.fogDensity, off);
     }
 
     [Fact]

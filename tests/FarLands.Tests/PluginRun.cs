@@ -18,17 +18,24 @@ public abstract class PluginRun : IDisposable
     }
 
     /// <summary>The world, the plug-in made and started by the loader, and its frames until it has loaded.</summary>
-    protected FarLandsPlugin Run(int seed, string settings = null)
+    protected FarLandsPlugin Run(int seed, string settings = null, Action mods = null)
     {
-        StandInWorld.Make(seed);
+        Start(seed, settings, mods: mods);
+        StandInWorld.Settle(Plugin);
+        return Plugin;
+    }
+
+    /// <summary>The world, the other mods the loader loads, and the plug-in's Awake and Start, without frames.</summary>
+    protected FarLandsPlugin Start(int seed, string settings = null, bool headless = false, Action mods = null)
+    {
+        StandInWorld.Make(seed, headless);
+        mods?.Invoke();
         if (settings != null)
         {
             Directory.CreateDirectory(Paths.ConfigPath);
             File.WriteAllText(Path.Combine(Paths.ConfigPath, FarLandsPlugin.Guid + ".cfg"), settings);
         }
-        Plugin = StandInWorld.Start();
-        StandInWorld.Settle(Plugin);
-        return Plugin;
+        return Plugin = StandInWorld.Start();
     }
 
     protected object Field(string path) => StandInWorld.Field(Plugin, path);
