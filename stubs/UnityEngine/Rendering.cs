@@ -186,7 +186,7 @@ namespace UnityEngine
                 return id;
             }
         }
-        /// <summary>Shaders known by name; the host or the loaded bundle adds them.</summary>
+        /// <summary>Shaders known by name: the loaded bundle adds them, and Find gives one of any name, as the engine does.</summary>
         public static readonly Dictionary<string, Shader> Known = new Dictionary<string, Shader>();
         public static Shader Find(string name) { lock (Known) return Known.TryGetValue(name, out var s) ? s : Known[name] = new Shader { name = name }; }
         private static T Get<T>(int id) { lock (s_globals) return s_globals.TryGetValue(id, out var v) && v is T t ? t : default; }
