@@ -15,22 +15,20 @@ using UnityEngine.Rendering;
 public static class StandInWorld
 {
     const BindingFlags Own = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
-    public static readonly EnvSetup Clear = new EnvSetup { m_name = "Clear", m_fogDensityDay = 0.002f, m_fogDensityNight = 0.004f };
-    public static readonly EnvSetup Misty = new EnvSetup { m_name = "Misty", m_fogDensityDay = 0.02f, m_fogDensityNight = 0.03f };
-    public static EnvSetup Weather = Clear;
+    /// <summary>The weather the game sets each frame.</summary>
+    public static readonly EnvSetup Weather = new EnvSetup { m_name = "Clear", m_fogDensityDay = 0.002f, m_fogDensityNight = 0.004f };
     public const float SeaEdge = 11000f;
     public static readonly Vector3 FarBase = new Vector3(600f, 0f, 40f);
     static uint s_ids;
 
     /// <summary>Takes down what an earlier world left, then sets the scene up for a seed.</summary>
-    public static void Make(int seed, bool headless = false, bool sea = true)
+    public static void Make(int seed, bool headless = false)
     {
         foreach (var left in UnityEngine.Object.FindObjectsByType<GameObject>(FindObjectsInactive.Include, FindObjectsSortMode.None))
             UnityEngine.Object.Destroy(left);
         if (string.IsNullOrEmpty(Paths.BepInExRootPath))
             Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), "farlands-" + Environment.ProcessId);
         SystemInfo.graphicsDeviceType = headless ? GraphicsDeviceType.Null : GraphicsDeviceType.Vulkan;
-        Weather = Clear;
         var world = new World { m_seed = seed, m_seedName = "stand-in", m_uid = seed };
         ZNet.World = world;
         WorldGenerator.Initialize(world);
@@ -48,22 +46,19 @@ public static class StandInWorld
         camera.transform.position = new Vector3(0f, 60f, 0f);
         var lod = new GameObject("_TerrainLod").AddComponent<TerrainLod>();
         typeof(TerrainLod).GetField("m_material", Own).SetValue(lod, Material("Custom/Heightmap"));
-        if (sea)
-        {
-            // The game's sea plane under the environment, a square at the water's level drawn with
-            // the sea shader, whose edge says where the world's sea ends.
-            var water = new GameObject("WaterPlane");
-            water.transform.SetParent(EnvMan.instance.transform, false);
-            var plane = new GameObject("watersurface");
-            plane.transform.SetParent(water.transform, false);
-            plane.transform.position = new Vector3(0f, ZoneSystem.instance.m_waterLevel, 0f);
-            plane.AddComponent<MeshFilter>().sharedMesh = Column(1f, 0f, 4);
-            var material = Material("Custom/Water");
-            material.SetFloat("_IsLod", 1f);
-            material.SetFloat("_WaterEdge", SeaEdge);
-            plane.AddComponent<MeshRenderer>().sharedMaterial = material;
-            plane.AddComponent<Water>();
-        }
+        // The game's sea plane under the environment, a square at the water's level drawn with
+        // the sea shader, whose edge says where the world's sea ends.
+        var water = new GameObject("WaterPlane");
+        water.transform.SetParent(EnvMan.instance.transform, false);
+        var plane = new GameObject("watersurface");
+        plane.transform.SetParent(water.transform, false);
+        plane.transform.position = new Vector3(0f, ZoneSystem.instance.m_waterLevel, 0f);
+        plane.AddComponent<MeshFilter>().sharedMesh = Column(1f, 0f, 4);
+        var material = Material("Custom/Water");
+        material.SetFloat("_IsLod", 1f);
+        material.SetFloat("_WaterEdge", SeaEdge);
+        plane.AddComponent<MeshRenderer>().sharedMaterial = material;
+        plane.AddComponent<Water>();
 
         // The forest: a beech of the meadows, a fir of the black forest, a big rock and a fern.
         Vegetation(Prefab<TreeBase>("Beech1", Column(1f, 12f, 16), "Custom/Vegetation"), Heightmap.Biome.Meadows);
@@ -188,9 +183,16 @@ public static class StandInWorld
     /// minute of the clock at most, since the far parts are built on threads of their own.</summary>
     public static void Settle(FarLandsPlugin plugin)
     {
-        var clock = System.Diagnostics.Stopwatch.StartNew();
-        while (Field(plugin, "_loaded._told") is not true && clock.Elapsed.TotalSeconds < 60) Frames(plugin, 10);
+        Until(plugin, () => Field(plugin, "_loaded._told") is true, 60);
         Frames(plugin, 120);
+    }
+
+    /// <summary>Frames until something is done, for so many seconds of the clock at most; whether it is.</summary>
+    public static bool Until(FarLandsPlugin plugin, Func<bool> done, double seconds)
+    {
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (!done() && clock.Elapsed.TotalSeconds < seconds) Frames(plugin, 10);
+        return done();
     }
 
     /// <summary>A private field of the plug-in, or of a part it holds, by path ("_buildings._lights").</summary>

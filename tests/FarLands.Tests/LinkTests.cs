@@ -1,8 +1,6 @@
-using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using BepInEx;
 using FarLands;
 using UnityEngine;
 using Xunit;
@@ -52,7 +50,7 @@ public class LinkTests : PluginRun
     public void AHeadlessServerAnswersWhichFarLeviathansAreGone()
     {
         Start(54, headless: true);
-        var leviathan = StandInWorld.Save(ZNetScene.instance.GetPrefab("Leviathan"), new Vector3(-100f, 0f, 100f));
+        StandInWorld.Save(ZNetScene.instance.GetPrefab("Leviathan"), new Vector3(-100f, 0f, 100f));
         Frames(2);
         Assert.Null(Field("_terrain"));
         var gone = new List<float>();

@@ -43,12 +43,7 @@ public abstract class PluginRun : IDisposable
     protected void Frames(int frames) => StandInWorld.Frames(Plugin, frames);
 
     /// <summary>Frames until a part has done what is asked, for half a minute of the clock at most.</summary>
-    protected bool Until(Func<bool> done)
-    {
-        var clock = System.Diagnostics.Stopwatch.StartNew();
-        while (!done() && clock.Elapsed.TotalSeconds < 30) Frames(10);
-        return done();
-    }
+    protected bool Until(Func<bool> done) => StandInWorld.Until(Plugin, done, 30);
 
     protected void Stop()
     {
