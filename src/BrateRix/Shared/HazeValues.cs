@@ -31,8 +31,8 @@ namespace BrateRix.Shared
 
         public override int GetHashCode()
         {
-            // Only the whole-number part of the distance feeds the hash.
-            return (int)NearHazeDistance;
+            // Tolerant equality allows no field to feed the hash, so all values share one.
+            return 0;
         }
     }
 }
