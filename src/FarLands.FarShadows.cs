@@ -277,6 +277,7 @@ namespace FarLands
             }
             if (_band >= 0)
             {
+                if (_band == 0) _marchSun = now;
                 March();
             }
         }
@@ -295,8 +296,8 @@ namespace FarLands
             // A sun that moved while the field built marches in the frame the field
             // lands.
             _band = 0;
-            // _sun was set earlier in the same Tick; when it is null the march keeps the previous
-            // direction, and Tick does not march until a sun with shadows appears.
+            // _sun was set earlier in the same Tick; when it is null, Tick does not march until a
+            // sun with shadows appears, and takes its direction as the march's first band runs.
             if (_sun != null) _marchSun = -_sun.transform.forward;
         }
 
