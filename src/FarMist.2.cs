@@ -191,7 +191,7 @@ namespace FarLands
         {
             // In linear space the colours are multiplied as linear values and handed back as
             // gamma, the space a material colour is set in.
-            _material.SetColor(ColorId, QualitySettings.activeColorSpace == ColorSpace.Linear ? (material.linear * particles).gamma : material * particles);
+            _material.SetColor(ColorId, QualitySettings.activeColorSpace == ColorSpace.Linear ? (material.linear * particles.linear).gamma : material * particles);
         }
 
         /// <summary>The average colour a particle gradient gives.</summary>
