@@ -256,7 +256,7 @@ namespace FarLands
         /// </summary>
         private void SetColor(Color material, Color particles)
             => _material.SetColor(ColorId, QualitySettings.activeColorSpace == ColorSpace.Linear
-                ? (material.linear * particles).gamma : material * particles);
+                ? (material.linear * particles.linear).gamma : material * particles);
 
         internal static Color Mean(ParticleSystem.MinMaxGradient g)
         {
