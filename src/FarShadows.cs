@@ -241,6 +241,7 @@ internal sealed class FarShadows : IDisposable
             // The field is taken at band zero, the only band where a new image starts. An upload
             // mid-image resets to band zero, so the image restarts on the new heights.
             _marchField = _field;
+            _marchSun = sun;
         }
         if (_band >= 0)
         {

@@ -54,6 +54,20 @@ public class FarLandTests : PluginRun
     }
 
     [Fact]
+    public void ShadowsMarchAlongASunThatAppearsAfterTheHeights()
+    {
+        Run(26);
+        Assert.True(Until(() => Field("_terrain._farShadows") is { } shadows && (bool)StandInWorld.Field(shadows, "_haveHeights")));
+        var sun = new GameObject("Sun").AddComponent<Light>();
+        sun.type = LightType.Directional;
+        sun.shadows = LightShadows.Soft;
+        sun.transform.rotation = Quaternion.Euler(50f, 30f, 0f);
+        EnvMan.instance.m_dirLight = sun;
+        Assert.True(Until(() => (int)Field("_terrain._farShadows._front") >= 0));
+        Assert.Equal(-sun.transform.forward, (Vector3)Field("_terrain._farShadows._shownSun"));
+    }
+
+    [Fact]
     public void TheAirFollowsTheHazeAndGivesTheGamesFogBack()
     {
         Run(23);
