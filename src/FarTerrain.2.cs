@@ -531,7 +531,7 @@ namespace FarLands
 			if (_farShadows == null) return;
 			var tiles = new List<TerrainTile>(_coverage.Shown.Count);
 			foreach (TileView view in _coverage.Shown.Values) tiles.Add(view.Tile);
-			_farShadows.SetTiles(tiles, _wantedX, _wantedZ, _reach);
+			_farShadows.SetTiles(tiles, _shownX, _shownZ, _shownReach);
 		}
 
 		private void StopShadows()

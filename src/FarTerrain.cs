@@ -841,14 +841,14 @@ internal sealed class FarTerrain : IDisposable
             return;
         }
 
-        // Gives the shadows the shown tiles with the wanted middle and reach.
+        // Gives the shadows the shown tiles with the shown middle and reach.
         var tiles = new List<TerrainTile>(_coverage.Shown.Count);
         foreach (TileView view in _coverage.Shown.Values)
         {
             tiles.Add(view.Tile);
         }
 
-        _farShadows.SetTiles(tiles, _wantedX, _wantedZ, _reach);
+        _farShadows.SetTiles(tiles, _shownX, _shownZ, _shownReach);
     }
 
     private void StopShadows()
