@@ -147,8 +147,8 @@ namespace FarLands
             // Existing records of the listed zones are dropped and the supplied ones appended as
             // given, without checking that they fall in their zone.
             var trees = Trees.Where(t => !seen.ContainsKey((ZoneOf(t.X), ZoneOf(t.Z)))).Concat(seen.SelectMany(v => v.Value)).ToArray();
-            // Clearings is not passed, so the new cell's stamp is 0.
-            return new ForestCell(Key, trees, Observed | bits);
+            // Clearings is carried over, so the new cell keeps this cell's stamp.
+            return new ForestCell(Key, trees, Observed | bits, Clearings);
         }
 
         static bool SameTrees(IEnumerable<TreeInstance> a, IEnumerable<TreeInstance> b)

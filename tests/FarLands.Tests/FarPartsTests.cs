@@ -33,6 +33,13 @@ public class FarPartsTests : PluginRun
     }
 
     [Fact]
+    public void AnObservedZoneKeepsTheCellsClearings()
+    {
+        var cell = new ForestCell(new TileKey(0, 0, 0), new TreeInstance[0], 0, 7);
+        Assert.Equal(7u, cell.WithZone(0, 0, new[] { new TreeInstance { X = 1f, Z = 2f, Scale = 1f } }).Clearings);
+    }
+
+    [Fact]
     public void FarPiecesAreMergedAndANewPieceInALoadedZoneIsPickedUp()
     {
         Run(32);
