@@ -18,7 +18,7 @@ namespace FarLands
     /// <summary>
     /// Pending results keyed by tile, then by zone; null when nothing is pending.
     /// </summary>
-    private Dictionary<TileKey, Dictionary<ValueTuple<int, int>, List<SeenTree>>> _cells;
+    private Dictionary<TileKey, Dictionary<(int, int), List<SeenTree>>> _cells;
     private const int Reach = 8;
     private int _nextDue;
     /// <summary>
@@ -50,7 +50,7 @@ namespace FarLands
     /// budgetMs bounds the time spent reading zones in one call; any unread zones continue on the
     /// next call.
     /// </summary>
-    public void Tick(Vector3 player, double budgetMs, Action<TileKey, Dictionary<ValueTuple<int, int>, List<SeenTree>>> seen)
+    public void Tick(Vector3 player, double budgetMs, Action<TileKey, Dictionary<(int, int), List<SeenTree>>> seen)
     {
       if (ZoneSystem.instance == null || ZDOMan.instance == null || ZNet.instance == null)
       {
@@ -73,30 +73,29 @@ namespace FarLands
       List<ZDO>[] sectors = ZoneTrees.Sectors();
       while (_nextDue < _due.Count && _clock.Elapsed.TotalMilliseconds < budgetMs)
       {
-        Vector2s vector2s = _due[_nextDue++];
-        bool flag = ZoneSystem.instance.IsZoneLoaded(vector2s);
-        bool flag2 = _rechecking.Contains(vector2s);
-        if (flag || flag2)
+        Vector2s zone = _due[_nextDue++];
+        bool loaded = ZoneSystem.instance.IsZoneLoaded(zone);
+        bool recheck = _rechecking.Contains(zone);
+        if (loaded || recheck)
         {
           // The last argument is false only for a recheck while WorldForest is available.
-          List<SeenTree> trees = _reader.Read(sectors, vector2s, !flag2 || !WorldForest.Available);
+          List<SeenTree> trees = _reader.Read(sectors, zone, !recheck || !WorldForest.Available);
           if (trees != null)
           {
             // Rechecks of unloaded zones are not marked seen.
-            if (flag)
+            if (loaded)
             {
-              _seen.Add(vector2s);
+              _seen.Add(zone);
             }
             // Eight zones per tile side, floored so negatives group correctly. Zone -1 goes to
             // tile -1 and zone 17 to tile 2.
-            TileKey key = new TileKey(0, (int)Math.Floor(vector2s.x / 8.0), (int)Math.Floor(vector2s.y / 8.0));
-            _cells = _cells ?? new Dictionary<TileKey, Dictionary<ValueTuple<int, int>, List<SeenTree>>>();
-            Dictionary<ValueTuple<int, int>, List<SeenTree>> dictionary;
-            if (!_cells.TryGetValue(key, out dictionary))
+            TileKey key = new TileKey(0, (int)Math.Floor(zone.x / 8.0), (int)Math.Floor(zone.y / 8.0));
+            _cells = _cells ?? new Dictionary<TileKey, Dictionary<(int, int), List<SeenTree>>>();
+            if (!_cells.TryGetValue(key, out Dictionary<(int, int), List<SeenTree>> zones))
             {
-              _cells[key] = (dictionary = new Dictionary<ValueTuple<int, int>, List<SeenTree>>());
+              _cells[key] = zones = new Dictionary<(int, int), List<SeenTree>>();
             }
-            dictionary[new ValueTuple<int, int>((int)vector2s.x, (int)vector2s.y)] = trees;
+            zones[(zone.x, zone.y)] = trees;
           }
         }
       }
@@ -105,11 +104,11 @@ namespace FarLands
       {
         return;
       }
-      Dictionary<TileKey, Dictionary<ValueTuple<int, int>, List<SeenTree>>> dictionary2 = _cells;
+      Dictionary<TileKey, Dictionary<(int, int), List<SeenTree>>> cells = _cells;
       _cells = null;
-      foreach (KeyValuePair<TileKey, Dictionary<ValueTuple<int, int>, List<SeenTree>>> keyValuePair in dictionary2)
+      foreach (KeyValuePair<TileKey, Dictionary<(int, int), List<SeenTree>>> cell in cells)
       {
-        seen(keyValuePair.Key, keyValuePair.Value);
+        seen(cell.Key, cell.Value);
       }
     }
     /// <summary>
@@ -127,63 +126,62 @@ namespace FarLands
           _gone.Add(key);
         }
       }
-      foreach (Vector2s key2 in _gone)
+      foreach (Vector2s key in _gone)
       {
-        _loadedSince.Remove(key2);
-        _seen.Remove(key2);
-        _seenNear.Remove(key2);
+        _loadedSince.Remove(key);
+        _seen.Remove(key);
+        _seenNear.Remove(key);
       }
       _gone.Clear();
-      Vector2s zone = ZoneSystem.GetZone(ZNet.instance.GetReferencePosition());
-      SimulationDistance syncedSimulationDistance = ZNet.instance.GetSyncedSimulationDistance();
-      foreach (Vector2s vector2s in _seen)
+      Vector2s focus = ZoneSystem.GetZone(ZNet.instance.GetReferencePosition());
+      SimulationDistance simulation = ZNet.instance.GetSyncedSimulationDistance();
+      foreach (Vector2s zone in _seen)
       {
         // Zones that leave the near area after being near are removed from _seen; they stay in
         // _loadedSince, so they become due again on the next Look.
-        if (LoadedZoneMask.InNearArea(zone, vector2s, syncedSimulationDistance.NearSimulationDistance, syncedSimulationDistance.TotalSimulationDistance, syncedSimulationDistance.IsClassic))
+        if (LoadedZoneMask.InNearArea(focus, zone, simulation.NearSimulationDistance, simulation.TotalSimulationDistance, simulation.IsClassic))
         {
-          _seenNear.Add(vector2s);
+          _seenNear.Add(zone);
         }
-        else if (_seenNear.Remove(vector2s))
+        else if (_seenNear.Remove(zone))
         {
-          _gone.Add(vector2s);
+          _gone.Add(zone);
         }
       }
-      foreach (Vector2s key3 in _gone)
+      foreach (Vector2s key in _gone)
       {
-        _seen.Remove(key3);
+        _seen.Remove(key);
       }
       // Scans 17×17 zones around the player's zone.
-      for (int i = -8; i <= 8; i++)
+      for (int i = -Reach; i <= Reach; i++)
       {
-        for (int j = -8; j <= 8; j++)
+        for (int j = -Reach; j <= Reach; j++)
         {
-          Vector2s vector2s2 = new Vector2s(c.x + j, c.y + i);
-          if (!_seen.Contains(vector2s2) && ZoneSystem.instance.IsZoneLoaded(vector2s2))
+          Vector2s zone = new Vector2s(c.x + j, c.y + i);
+          if (!_seen.Contains(zone) && ZoneSystem.instance.IsZoneLoaded(zone))
           {
-            float num;
             // The first sighting starts the clock; the zone becomes due once 5 or more seconds
             // have passed.
-            if (!_loadedSince.TryGetValue(vector2s2, out num))
+            if (!_loadedSince.TryGetValue(zone, out float since))
             {
-              _loadedSince[vector2s2] = now;
+              _loadedSince[zone] = now;
             }
-            else if (now - num >= 5f)
+            else if (now - since >= Settle)
             {
-              _due.Add(vector2s2);
+              _due.Add(zone);
             }
           }
         }
       }
       _rechecking.Clear();
-      foreach (Vector2s item in _recheck)
+      foreach (Vector2s zone in _recheck)
       {
         // A recheck already due as a newly loaded zone is added only once and is not marked as
         // rechecking.
-        if (!_due.Contains(item))
+        if (!_due.Contains(zone))
         {
-          _due.Add(item);
-          _rechecking.Add(item);
+          _due.Add(zone);
+          _rechecking.Add(zone);
         }
       }
       _recheck.Clear();
