@@ -34,7 +34,7 @@ namespace FarLands
     /// <summary>
     /// Per-point depth subtracted from _shape in SendVertices.
     /// </summary>
-    private readonly float[] _sink = new float[4225];
+    private readonly float[] _sink = new float[TileMeshLayout.GridVertexCount];
     /// <summary>
     /// Points at the tile's own Heights, or at the pooled Morph.Shape while a morph runs; Send's
     /// lerp writes into it.
@@ -44,7 +44,7 @@ namespace FarLands
     /// Negative means no morph is running.
     /// </summary>
     private float _morphStart = -1f;
-    private TileView.Morph _morph;
+    private Morph _morph;
     private float _morphLength;
     private bool _morphToOwn;
     private float _lastStep;
@@ -97,40 +97,36 @@ namespace FarLands
       };
       Object.SetActive(false);
       Object.transform.SetParent(parent, false);
-      MeshFilter meshFilter = (Object.AddComponent<MeshFilter>());
-      _renderer = (Object.AddComponent<MeshRenderer>());
+      MeshFilter meshFilter = Object.AddComponent<MeshFilter>();
+      _renderer = Object.AddComponent<MeshRenderer>();
       _renderer.sharedMaterial = material;
       _material = material;
       _renderer.receiveShadows = false;
       _renderer.motionVectorGenerationMode = MotionVectorGenerationMode.Camera;
-      (Object.AddComponent<RenderGroupSubscriber>()).Group = RenderGroup.Overworld;
+      Object.AddComponent<RenderGroupSubscriber>().Group = RenderGroup.Overworld;
       _mesh = new Mesh
       {
         name = "FarLands tile"
       };
       meshFilter.sharedMesh = _mesh;
-      Texture2D texture2D = new Texture2D(65, 65)
+      _mask = new Texture2D(TileGrid.Verts, TileGrid.Verts)
       {
-        name = "FarLands mask"
+        name = "FarLands mask",
+        wrapMode = TextureWrapMode.Clamp
       };
-      texture2D.wrapMode = TextureWrapMode.Clamp;
-      _mask = texture2D;
       // Maps absolute zone coordinates to window offsets for ZoneLand.UnderLoaded; built once so
       // SetHeights allocates no closure.
-      _loaded = (int i, int j) =>
-      {
-        return Covered(i - _zoneX0, j - _zoneZ0);
-      };
+      _loaded = (i, j) => Covered(i - _zoneX0, j - _zoneZ0);
     }
     /// <summary>
     /// 4225 grid points plus 4×65 skirt vertices.
     /// </summary>
-    private static readonly Vector3[] s_vertices = new Vector3[4485];
-    private static readonly Vector3[] s_normals = new Vector3[4485];
-    private static readonly Vector4[] s_tangents = new Vector4[4485];
-    private static readonly Color32[] s_colors = new Color32[4485];
-    private static readonly Vector2[] s_uvs = new Vector2[4485];
-    private static readonly Color32[] s_maskPixels = new Color32[4225];
+    private static readonly Vector3[] s_vertices = new Vector3[TileMeshLayout.VertexCount];
+    private static readonly Vector3[] s_normals = new Vector3[TileMeshLayout.VertexCount];
+    private static readonly Vector4[] s_tangents = new Vector4[TileMeshLayout.VertexCount];
+    private static readonly Color32[] s_colors = new Color32[TileMeshLayout.VertexCount];
+    private static readonly Vector2[] s_uvs = new Vector2[TileMeshLayout.VertexCount];
+    private static readonly Color32[] s_maskPixels = new Color32[TileMeshLayout.GridVertexCount];
     private FarSurface _surface;
     /// <summary>
     /// Resets any morph, rebuilds every vertex attribute and the mask texture, computes coverage
@@ -144,40 +140,39 @@ namespace FarLands
       GiveBackMorph();
       _surface = surface;
       TileKey key = tile.Key;
-      int pointsPerSide = 65;
       float spacing = TileGrid.Spacing(key.Level);
-      float num = TileGrid.Size(key.Level) * 0.5f;
+      float half = TileGrid.Size(key.Level) * 0.5f;
       // Placed at the tile centre; SendVertices offsets vertices by half the tile size.
-      Object.transform.position = new Vector3(TileGrid.MinX(key) + num, 0f, TileGrid.MinZ(key) + num);
-      for (int i = 0; i < pointsPerSide; i++)
+      Object.transform.position = new Vector3(TileGrid.MinX(key) + half, 0f, TileGrid.MinZ(key) + half);
+      for (int i = 0; i < TileGrid.Verts; i++)
       {
-        for (int j = 0; j < pointsPerSide; j++)
+        for (int j = 0; j < TileGrid.Verts; j++)
         {
-          int num2 = i * pointsPerSide + j;
-          s_normals[num2] = new Vector3(tile.Normals[num2 * 3], tile.Normals[num2 * 3 + 1], tile.Normals[num2 * 3 + 2]);
+          int point = i * TileGrid.Verts + j;
+          s_normals[point] = new Vector3(tile.Normals[point * 3], tile.Normals[point * 3 + 1], tile.Normals[point * 3 + 2]);
           // Neighbours along x, clamped at the edges, so the tangent uses a central difference
           // inside and a one-sided difference at j=0 and j=64.
-          int num3 = (j > 0) ? (num2 - 1) : num2;
-          int num4 = (j < pointsPerSide - 1) ? (num2 + 1) : num2;
-          Vector3 vector = new Vector3((num4 - num3) * spacing, tile.Heights[num4] - tile.Heights[num3], 0f);
+          int left = (j > 0) ? (point - 1) : point;
+          int right = (j < TileGrid.Verts - 1) ? (point + 1) : point;
+          Vector3 along = new Vector3((right - left) * spacing, tile.Heights[right] - tile.Heights[left], 0f);
           // Removes the normal component so the tangent is perpendicular to the normal.
-          Vector3 vector2 = (vector - s_normals[num2] * Vector3.Dot(vector, s_normals[num2])).normalized;
-          s_tangents[num2] = new Vector4(vector2.x, vector2.y, vector2.z, -1f);
-          s_colors[num2] = WorldSampler.Unpack(tile.Colors[num2]);
+          Vector3 tangent = (along - s_normals[point] * Vector3.Dot(along, s_normals[point])).normalized;
+          s_tangents[point] = new Vector4(tangent.x, tangent.y, tangent.z, -1f);
+          s_colors[point] = WorldSampler.Unpack(tile.Colors[point]);
           // Dividing by 64 maps the 65 points to UVs 0..1.
-          s_uvs[num2] = new Vector2(j / 64f, i / 64f);
-          s_maskPixels[num2] = WorldSampler.Unpack(tile.Mask[num2]);
+          s_uvs[point] = new Vector2((float)j / TileGrid.Quads, (float)i / TileGrid.Quads);
+          s_maskPixels[point] = WorldSampler.Unpack(tile.Mask[point]);
         }
       }
       // Skirt vertices copy the attributes of the edge point they hang from.
-      for (int k = 0; k < 4 * pointsPerSide; k++)
+      for (int k = 0; k < 4 * TileGrid.Verts; k++)
       {
-        int num5 = TileMeshLayout.SkirtSource(k);
-        int num6 = 4225 + k;
-        s_normals[num6] = s_normals[num5];
-        s_tangents[num6] = s_tangents[num5];
-        s_colors[num6] = s_colors[num5];
-        s_uvs[num6] = s_uvs[num5];
+        int source = TileMeshLayout.SkirtSource(k);
+        int skirt = TileMeshLayout.GridVertexCount + k;
+        s_normals[skirt] = s_normals[source];
+        s_tangents[skirt] = s_tangents[source];
+        s_colors[skirt] = s_colors[source];
+        s_uvs[skirt] = s_uvs[source];
       }
       // Window starts one zone before the tile. Example: the tile's min edge is in zone 10 and its
       // max edge in zone 12, so x0=9 and _zones=5, covering zones 9..13. The x count is reused for
@@ -211,8 +206,7 @@ namespace FarLands
       _mesh.SetUVs(0, s_uvs);
       if (!_indexed)
       {
-        int[] array = s_indices;
-        _mesh.SetTriangles(array ?? (s_indices = TileMeshLayout.Indices()), 0);
+        _mesh.SetTriangles(s_indices ?? (s_indices = TileMeshLayout.Indices()), 0);
       }
       _indexed = true;
       _mask.SetPixels32(s_maskPixels);
@@ -243,35 +237,35 @@ namespace FarLands
       float centreX = land.CentreX;
       float centreZ = land.CentreZ;
       float radius = land.Radius;
-      float num = TileGrid.Distance(key, centreX, centreZ);
-      float num2 = FarthestCorner(key, centreX, centreZ);
+      float nearest = TileGrid.Distance(key, centreX, centreZ);
+      float farthest = FarthestCorner(key, centreX, centreZ);
       // Example: radius 500, nearest tile point 200 away, farthest corner 480 away; 480 > 470, so
       // ring 1.
-      int ring = (num >= radius) ? 0 : ((num2 <= radius - 30f) ? 2 : 1);
+      int ring = (nearest >= radius) ? 0 : ((farthest <= radius - 30f) ? 2 : 1);
       // The loaded zone rectangle must overlap the tile's zone window.
-      bool land2 = ring > 0 && land.MinX <= _zoneX0 + _zones - 1 && land.MaxX >= _zoneX0 && land.MinZ <= _zoneZ0 + _zones - 1 && !(land.MaxZ < _zoneZ0);
+      bool loaded = ring > 0 && land.MinX <= _zoneX0 + _zones - 1 && land.MaxX >= _zoneX0 && land.MinZ <= _zoneZ0 + _zones - 1 && land.MaxZ >= _zoneZ0;
       // Nothing is loaded here and nothing was sunk before, so the flat shape already holds.
-      if (!land2 && !_anySunk && !fill)
+      if (!loaded && !_anySunk && !fill)
       {
         _ring = ring;
         return false;
       }
       // In ring 1 depth depends on distance to the centre, so any move or resize of the circle
       // needs a recompute; rings 0 and 2 only care about a ring change.
-      bool flag = ring != _ring || (ring == 1 && (centreX != _ringX || centreZ != _ringZ || radius != _ringR));
+      bool moved = ring != _ring || (ring == 1 && (centreX != _ringX || centreZ != _ringZ || radius != _ringR));
       bool changed = false;
       for (int i = 0; i < _zones; i++)
       {
         for (int j = 0; j < _zones; j++)
         {
-          bool land3 = land2 && land.Has(_zoneX0 + j, _zoneZ0 + i);
-          changed |= !(_covered[i * _zones + j] == land3);
-          _covered[i * _zones + j] = land3;
+          bool covered = loaded && land.Has(_zoneX0 + j, _zoneZ0 + i);
+          changed |= _covered[i * _zones + j] != covered;
+          _covered[i * _zones + j] = covered;
         }
       }
       if (!fill && !changed)
       {
-        if (zonesOnly || !flag)
+        if (zonesOnly || !moved)
         {
           return false;
         }
@@ -280,56 +274,53 @@ namespace FarLands
       _ringX = centreX;
       _ringZ = centreZ;
       _ringR = radius;
-      TileKey priorZoneKey = _tile.Key;
-      int pointsPerSide = 65;
       // Point coordinates are truncated to integers for the zone lookup.
-      int num3 = (int)TileGrid.Spacing(priorZoneKey.Level);
-      int num4 = (int)TileGrid.MinX(priorZoneKey);
-      int num5 = (int)TileGrid.MinZ(priorZoneKey);
-      int num6 = 0;
-      bool priorZone2 = false;
+      int step = (int)TileGrid.Spacing(key.Level);
+      int x0 = (int)TileGrid.MinX(key);
+      int z0 = (int)TileGrid.MinZ(key);
+      int hidden = 0;
+      bool partly = false;
       float dugSink = SinkDepth;
-      float b1 = TileGrid.Size(priorZoneKey.Level);
+      float size = TileGrid.Size(key.Level);
       // Terrain edits inside the tile's square can change the depth used for fully covered points.
-      if (land2)
+      if (loaded)
       {
         EditMap editMap = FarLandsLand.Edits;
         if (editMap != null)
         {
-          dugSink = FarSink.UnderDug(SinkDepth, editMap.ReachOver(num4, num5, num4 + b1, num5 + b1));
+          dugSink = FarSink.UnderDug(SinkDepth, editMap.ReachOver(x0, z0, x0 + size, z0 + size));
         }
       }
-      for (int k = 0; k < pointsPerSide; k++)
+      for (int k = 0; k < TileGrid.Verts; k++)
       {
-        for (int l = 0; l < pointsPerSide; l++)
+        for (int l = 0; l < TileGrid.Verts; l++)
         {
-          int num7 = num4 + l * num3;
-          int num8 = num5 + k * num3;
-          float num9 = 0f;
+          int x = x0 + l * step;
+          int z = z0 + k * step;
+          float depth = 0f;
           // Points stay at depth 0 unless they lie under a loaded zone. Inside the circle's core
           // they take the full dug depth; near its edge FarSink grades the depth by distance.
-          if (land2 && ZoneLand.UnderLoaded(num7, num8, _loaded))
+          if (loaded && ZoneLand.UnderLoaded(x, z, _loaded))
           {
-            num9 = ((ring == 2) ? dugSink : FarSink.UnderLoaded((float)Math.Sqrt((num7 - centreX) * (num7 - centreX) + (num8 - centreZ) * (num8 - centreZ)), radius, SinkDepth, dugSink));
+            depth = (ring == 2) ? dugSink : FarSink.UnderLoaded((float)Math.Sqrt((x - centreX) * (x - centreX) + (z - centreZ) * (z - centreZ)), radius, SinkDepth, dugSink);
           }
-          int num10 = k * pointsPerSide + l;
-          _sink[num10] = num9;
+          _sink[k * TileGrid.Verts + l] = depth;
           // Points at or beyond SinkDepth are fully hidden; points between 0 and SinkDepth are
           // partly lowered.
-          if (num9 >= SinkDepth)
+          if (depth >= SinkDepth)
           {
-            num6++;
+            hidden++;
           }
-          else if (num9 > 0f)
+          else if (depth > 0f)
           {
-            priorZone2 = true;
+            partly = true;
           }
         }
       }
       // Remembered so a later call still resets points after the land leaves.
-      _anySunk = (num6 > 0 == true) | priorZone2;
+      _anySunk = hidden > 0 || partly;
       // Rendering is skipped only when all 4225 points are fully sunk.
-      _renderer.enabled = num6 < 4225;
+      _renderer.enabled = hidden < TileMeshLayout.GridVertexCount;
       return true;
     }
     /// <summary>
@@ -338,12 +329,12 @@ namespace FarLands
     /// </summary>
     private static float FarthestCorner(TileKey k, float x, float z)
     {
-      float num = TileGrid.Size(k.Level);
-      float num2 = TileGrid.MinX(k);
-      float num3 = TileGrid.MinZ(k);
-      float b = Math.Max(Math.Abs(x - num2), Math.Abs(x - num2 - num));
-      float b2 = Math.Max(Math.Abs(z - num3), Math.Abs(z - num3 - num));
-      return (float)Math.Sqrt(b * b + b2 * b2);
+      float size = TileGrid.Size(k.Level);
+      float minX = TileGrid.MinX(k);
+      float minZ = TileGrid.MinZ(k);
+      float dx = Math.Max(Math.Abs(x - minX), Math.Abs(x - minX - size));
+      float dz = Math.Max(Math.Abs(z - minZ), Math.Abs(z - minZ - size));
+      return (float)Math.Sqrt(dx * dx + dz * dz);
     }
     private readonly Func<int, int, bool> _loaded;
     /// <summary>
@@ -353,22 +344,20 @@ namespace FarLands
     private void SendVertices()
     {
       TileKey key = _tile.Key;
-      int pointsPerSide = 65;
-      int num = 4225;
       float spacing = TileGrid.Spacing(key.Level);
-      float num2 = TileGrid.Size(key.Level) * 0.5f;
-      for (int i = 0; i < pointsPerSide; i++)
+      float half = TileGrid.Size(key.Level) * 0.5f;
+      for (int i = 0; i < TileGrid.Verts; i++)
       {
-        for (int j = 0; j < pointsPerSide; j++)
+        for (int j = 0; j < TileGrid.Verts; j++)
         {
-          int num3 = i * pointsPerSide + j;
-          s_vertices[num3] = new Vector3(j * spacing - num2, _shape[num3] - _sink[num3], i * spacing - num2);
+          int point = i * TileGrid.Verts + j;
+          s_vertices[point] = new Vector3(j * spacing - half, _shape[point] - _sink[point], i * spacing - half);
         }
       }
-      float num4 = TileMeshLayout.SkirtDepth(key.Level);
-      for (int k = 0; k < 4 * pointsPerSide; k++)
+      float depth = TileMeshLayout.SkirtDepth(key.Level);
+      for (int k = 0; k < 4 * TileGrid.Verts; k++)
       {
-        s_vertices[num + k] = s_vertices[TileMeshLayout.SkirtSource(k)] + Vector3.down * num4;
+        s_vertices[TileMeshLayout.GridVertexCount + k] = s_vertices[TileMeshLayout.SkirtSource(k)] + Vector3.down * depth;
       }
       _mesh.SetVertices(s_vertices);
       // Sinking changes the vertical extent, and WorldBounds reads these bounds.
@@ -388,9 +377,7 @@ namespace FarLands
     /// </summary>
     public float PrepareMorph(TerrainTile other, bool toOther)
     {
-      int points = 4225;
-      int pointsPerSide = 65;
-      TileView.Morph morph = _morph ?? (_morph = TileView.Morph.Take());
+      Morph morph = _morph ?? (_morph = Morph.Take());
       float[] fromH = morph.FromH;
       float[] toH = morph.ToH;
       Vector3[] fromN = morph.FromN;
@@ -401,50 +388,50 @@ namespace FarLands
       float spacing = TileGrid.Spacing(key.Level);
       float minX = TileGrid.MinX(key);
       float minZ = TileGrid.MinZ(key);
-      float num = 0f;
+      float largest = 0f;
       float[] heights = other.Heights;
       float[] normals = other.Normals;
-      float[] normals2 = _tile.Normals;
+      float[] ownNormals = _tile.Normals;
       uint[] colors = other.Colors;
-      uint[] colors2 = _tile.Colors;
-      for (int i = 0; i < pointsPerSide; i++)
+      uint[] ownColors = _tile.Colors;
+      for (int i = 0; i < TileGrid.Verts; i++)
       {
-        for (int j = 0; j < pointsPerSide; j++)
+        for (int j = 0; j < TileGrid.Verts; j++)
         {
-          int num2 = i * pointsPerSide + j;
+          int point = i * TileGrid.Verts + j;
           // Barycentric weights of the other tile's triangle containing this world point.
           TileSurface.Weights(other.Key, minX + j * spacing, minZ + i * spacing, out int a, out int b, out int c, out float wa, out float wb, out float wc);
-          float num3 = heights[a] * wa + heights[b] * wb + heights[c] * wc;
-          Vector3 vector = new Vector3(normals[a * 3] * wa + normals[b * 3] * wb + normals[c * 3] * wc, normals[a * 3 + 1] * wa + normals[b * 3 + 1] * wb + normals[c * 3 + 1] * wc, normals[a * 3 + 2] * wa + normals[b * 3 + 2] * wb + normals[c * 3 + 2] * wc).normalized;
+          float height = heights[a] * wa + heights[b] * wb + heights[c] * wc;
+          Vector3 normal = new Vector3(normals[a * 3] * wa + normals[b * 3] * wb + normals[c * 3] * wc, normals[a * 3 + 1] * wa + normals[b * 3 + 1] * wb + normals[c * 3 + 1] * wc, normals[a * 3 + 2] * wa + normals[b * 3 + 2] * wb + normals[c * 3 + 2] * wc).normalized;
           Color32 color = TileView.Blend(WorldSampler.Unpack(colors[a]), WorldSampler.Unpack(colors[b]), WorldSampler.Unpack(colors[c]), wa, wb, wc);
           // Largest absolute height gap over all points, returned to the caller.
-          num = Math.Max(num, Math.Abs(num3 - _tile.Heights[num2]));
-          Vector3 vector2 = new Vector3(normals2[num2 * 3], normals2[num2 * 3 + 1], normals2[num2 * 3 + 2]);
-          Color32 color2 = WorldSampler.Unpack(colors2[num2]);
+          largest = Math.Max(largest, Math.Abs(height - _tile.Heights[point]));
+          Vector3 ownNormal = new Vector3(ownNormals[point * 3], ownNormals[point * 3 + 1], ownNormals[point * 3 + 2]);
+          Color32 ownColor = WorldSampler.Unpack(ownColors[point]);
           if (toOther)
           {
-            fromH[num2] = _tile.Heights[num2];
-            fromN[num2] = vector2;
-            fromC[num2] = color2;
-            toH[num2] = num3;
-            toN[num2] = vector;
-            toC[num2] = color;
+            fromH[point] = _tile.Heights[point];
+            fromN[point] = ownNormal;
+            fromC[point] = ownColor;
+            toH[point] = height;
+            toN[point] = normal;
+            toC[point] = color;
           }
           else
           {
-            fromH[num2] = num3;
-            fromN[num2] = vector;
-            fromC[num2] = color;
-            toH[num2] = _tile.Heights[num2];
-            toN[num2] = vector2;
-            toC[num2] = color2;
+            fromH[point] = height;
+            fromN[point] = normal;
+            fromC[point] = color;
+            toH[point] = _tile.Heights[point];
+            toN[point] = ownNormal;
+            toC[point] = ownColor;
           }
         }
       }
       // Shape starts at the from heights, so the first Send(0) matches the start state.
-      Array.Copy(fromH, morph.Shape, points);
+      Array.Copy(fromH, morph.Shape, TileMeshLayout.GridVertexCount);
       _morphToOwn = !toOther;
-      return num;
+      return largest;
     }
     public static void DropSpareMorphs()
     {
@@ -490,13 +477,13 @@ namespace FarLands
     public void StartMorph(float now, float seconds)
     {
       _shape = _morph.Shape;
-      _morphStart = (_lastStep = now);
+      _morphStart = _lastStep = now;
       _morphLength = seconds;
     }
     private static Color32 Blend(Color32 a, Color32 b, Color32 c, float wa, float wb, float wc)
     {
       // Adding 0.5 before truncating rounds each channel to the nearest byte.
-      return new Color32((byte)(a.r * wa + (float)b.r * wb + (float)c.r * wc + 0.5f), (byte)(a.g * wa + (float)b.g * wb + (float)c.g * wc + 0.5f), (byte)(a.b * wa + (float)b.b * wb + (float)c.b * wc + 0.5f), (byte)(a.a * wa + (float)b.a * wb + (float)c.a * wc + 0.5f));
+      return new Color32((byte)(a.r * wa + b.r * wb + c.r * wc + 0.5f), (byte)(a.g * wa + b.g * wb + c.g * wc + 0.5f), (byte)(a.b * wa + b.b * wb + c.b * wc + 0.5f), (byte)(a.a * wa + b.a * wb + c.a * wc + 0.5f));
     }
     /// <summary>
     /// Returns true while the morph is still running.
@@ -507,20 +494,20 @@ namespace FarLands
       {
         return false;
       }
-      float num = Mathf.Clamp01((now - _morphStart) / _morphLength);
-      bool flag = num >= 1f;
+      float progress = Mathf.Clamp01((now - _morphStart) / _morphLength);
+      bool done = progress >= 1f;
       // Limits updates to 20 per second (0.05 s apart); the final step is never skipped.
-      if (!flag && now - _lastStep < 1f / StepsPerSecond)
+      if (!done && now - _lastStep < 1f / StepsPerSecond)
       {
         return true;
       }
       _lastStep = now;
-      Send(num);
-      if (flag)
+      Send(progress);
+      if (done)
       {
         _morphStart = -1f;
       }
-      return !flag;
+      return !done;
     }
     /// <summary>
     /// Applies morph progress t after a smoothstep. Tangents are not touched during a morph.
@@ -528,17 +515,15 @@ namespace FarLands
     private void Send(float t)
     {
       // Smoothstep: t=0.25 gives 0.15625, and t=0.5 gives 0.5.
-      float num = t * t * (3f - 2f * t);
-      int points = 4225;
-      int pointsPerSide = 65;
-      bool flag = t >= 1f;
-      TileView.Morph morph = _morph;
+      float eased = t * t * (3f - 2f * t);
+      bool done = t >= 1f;
+      Morph morph = _morph;
       // A finished morph back to the own tile returns to the tile's own arrays and hands the Morph
       // back to the pool.
-      if (flag && _morphToOwn)
+      if (done && _morphToOwn)
       {
         _shape = _tile.Heights;
-        for (int i = 0; i < points; i++)
+        for (int i = 0; i < TileMeshLayout.GridVertexCount; i++)
         {
           s_normals[i] = morph.ToN[i];
           s_colors[i] = morph.ToC[i];
@@ -547,21 +532,21 @@ namespace FarLands
       }
       else
       {
-        for (int j = 0; j < points; j++)
+        for (int j = 0; j < TileMeshLayout.GridVertexCount; j++)
         {
           // _shape is the Morph.Shape buffer here, so the tile's own heights are not overwritten.
-          _shape[j] = Mathf.LerpUnclamped(morph.FromH[j], morph.ToH[j], num);
-          s_normals[j] = Vector3.LerpUnclamped(morph.FromN[j], morph.ToN[j], num).normalized;
-          s_colors[j] = Color32.LerpUnclamped(morph.FromC[j], morph.ToC[j], num);
+          _shape[j] = Mathf.LerpUnclamped(morph.FromH[j], morph.ToH[j], eased);
+          s_normals[j] = Vector3.LerpUnclamped(morph.FromN[j], morph.ToN[j], eased).normalized;
+          s_colors[j] = Color32.LerpUnclamped(morph.FromC[j], morph.ToC[j], eased);
         }
       }
       // Skirt vertices follow their edge points.
-      for (int k = 0; k < 4 * pointsPerSide; k++)
+      for (int k = 0; k < 4 * TileGrid.Verts; k++)
       {
-        int num2 = TileMeshLayout.SkirtSource(k);
-        int num3 = points + k;
-        s_normals[num3] = s_normals[num2];
-        s_colors[num3] = s_colors[num2];
+        int source = TileMeshLayout.SkirtSource(k);
+        int skirt = TileMeshLayout.GridVertexCount + k;
+        s_normals[skirt] = s_normals[source];
+        s_colors[skirt] = s_colors[source];
       }
       SendVertices();
       _mesh.SetNormals(s_normals);
@@ -650,19 +635,19 @@ namespace FarLands
     /// </summary>
     private sealed class Morph
     {
-      public readonly float[] Shape = new float[4225];
-      public readonly float[] FromH = new float[4225];
-      public readonly float[] ToH = new float[4225];
-      public readonly Vector3[] FromN = new Vector3[4225];
-      public readonly Vector3[] ToN = new Vector3[4225];
-      public readonly Color32[] FromC = new Color32[4225];
-      public readonly Color32[] ToC = new Color32[4225];
+      public readonly float[] Shape = new float[TileMeshLayout.GridVertexCount];
+      public readonly float[] FromH = new float[TileMeshLayout.GridVertexCount];
+      public readonly float[] ToH = new float[TileMeshLayout.GridVertexCount];
+      public readonly Vector3[] FromN = new Vector3[TileMeshLayout.GridVertexCount];
+      public readonly Vector3[] ToN = new Vector3[TileMeshLayout.GridVertexCount];
+      public readonly Color32[] FromC = new Color32[TileMeshLayout.GridVertexCount];
+      public readonly Color32[] ToC = new Color32[TileMeshLayout.GridVertexCount];
       /// <summary>
       /// Views beyond this many returned Morphs are not kept and are left to the garbage collector.
       /// </summary>
       private const int Spare = 32;
-      private static readonly Stack<TileView.Morph> s_spare = new Stack<TileView.Morph>();
-      public static TileView.Morph Take()
+      private static readonly Stack<Morph> s_spare = new Stack<Morph>();
+      public static Morph Take()
       {
         lock (s_spare)
         {
@@ -671,9 +656,9 @@ namespace FarLands
             return s_spare.Pop();
           }
         }
-        return new TileView.Morph();
+        return new Morph();
       }
-      public static void GiveBack(TileView.Morph m)
+      public static void GiveBack(Morph m)
       {
         lock (s_spare)
         {
