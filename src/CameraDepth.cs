@@ -14,8 +14,8 @@ internal static class CameraDepth
     public static void Want(Camera camera, object who)
     {
         if (camera == null) return;
-        if (!Wanted.TryGetValue(camera, out var who2)) Wanted[camera] = who2 = [];
-        who2.Add(who);
+        if (!Wanted.TryGetValue(camera, out var wanting)) Wanted[camera] = wanting = [];
+        wanting.Add(who);
         // Depth that was on before the first request is not recorded in Added, so it is left on
         // when released.
         if ((camera.depthTextureMode & DepthTextureMode.Depth) != 0) return;

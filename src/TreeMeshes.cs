@@ -18,20 +18,20 @@ namespace FarLands
     public TreeMeshes(TreeTypes types)
     {
       _types = types;
-      List<MeshPart> list = new List<MeshPart>();
+      List<MeshPart> parts = new List<MeshPart>();
       for (int i = 0; i < _types.Count; i++)
       {
-        GameObject gameObject = _types.Prefab(i);
-        Matrix4x4 worldToLocalMatrix = gameObject.transform.worldToLocalMatrix;
+        GameObject prefab = _types.Prefab(i);
+        Matrix4x4 worldToLocalMatrix = prefab.transform.worldToLocalMatrix;
         // Renderers for each kind come from the prefab's chosen LOD; parts are stored relative to
         // the prefab root through its world-to-local matrix.
-        MeshRenderer[] array = PrefabParts.Lod(gameObject, true).ToArray();
-        for (int j = 0; j < array.Length; j++)
+        MeshRenderer[] renderers = PrefabParts.Lod(prefab, true).ToArray();
+        for (int j = 0; j < renderers.Length; j++)
         {
-          MeshParts.Add(list, i, gameObject, array[j], worldToLocalMatrix, true);
+          MeshParts.Add(parts, i, prefab, renderers[j], worldToLocalMatrix, true);
         }
       }
-      Parts = list.ToArray();
+      Parts = parts.ToArray();
     }
     /// <summary>
     /// Kind indices run from 0 to Count-1.
