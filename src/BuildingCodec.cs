@@ -145,7 +145,7 @@ namespace FarLands
                 var views = new List<ZoneBuildings>(zones);
                 // Each zone edit is a 65 × 65 vertex grid (4225 entries). Counts and indices are
                 // checked against this.
-                const int n = 65 * 65;
+                const int n = ZoneEdit.Pitch * ZoneEdit.Pitch;
                 for (int i = 0; i < zones; i++)
                 {
                     int zx = r.ReadInt32(), zz = r.ReadInt32();

@@ -65,8 +65,8 @@ namespace FarLands
 					}
 					// Counts below 4225 other than 4096 are padded with unpainted zero entries, so
 					// the result is always 4225 long.
-					if (pcount == 64 * 64) Respread(ref paint, ref painted);
-					else if (pcount != 65 * 65)
+					if (pcount == OldPaintWidth * OldPaintWidth) Respread(ref paint, ref painted);
+					else if (pcount != Vertices)
 					{
 						Array.Resize(ref paint, Vertices);
 						Array.Resize(ref painted, Vertices);

@@ -24,13 +24,13 @@ namespace FarLands
 
 		public TerrainTile(TileKey key, float[] heights, float[] normals, uint[] colors, uint[] mask, uint edits = 0)
 		{
-			int vertices = 65 * 65;
+			int vertices = TileMeshLayout.GridVertexCount;
 			if (heights == null || heights.Length != vertices
 				|| normals == null || normals.Length != vertices * 3
 				|| colors == null || colors.Length != vertices
 				|| mask == null || mask.Length != vertices)
 			{
-				throw new ArgumentException($"tile {key}: arrays do not match a {65}x{65} grid");
+				throw new ArgumentException($"tile {key}: arrays do not match a {TileGrid.Verts}x{TileGrid.Verts} grid");
 			}
 			Key = key;
 			// The arrays are kept by reference and not copied, so the caller must not change them

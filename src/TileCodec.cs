@@ -68,7 +68,7 @@ namespace FarLands
 			{
 				MemoryStream raw = RecordBytes.Inflate(data, length);
 				byte[] b = raw.GetBuffer();
-				int vertices = 65 * 65;
+				int vertices = TileMeshLayout.GridVertexCount;
 				if (raw.Length < sizeof(int)) throw new EndOfStreamException("no version");
 				int version = BitConverter.ToInt32(b, 0);
 				// The version is checked before the length, so data in another format is refused

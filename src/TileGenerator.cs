@@ -66,7 +66,7 @@ namespace FarLands
 
 		public static TerrainTile Generate(TileKey key, IHeightSource source, EditMap map = null)
 		{
-			const int n = 65;
+			const int n = TileGrid.Verts;
 			const int full = n + 2 * Border;
 			float spacing = TileGrid.Spacing(key.Level);
 			// One capture for the whole tile: the print and every vertex below read the same edits.
@@ -176,7 +176,7 @@ namespace FarLands
 		/// </summary>
 		public static uint[] Colours(TileKey key, IHeightSource source)
 		{
-			const int n = 65;
+			const int n = TileGrid.Verts;
 			float spacing = TileGrid.Spacing(key.Level);
 			float minx = TileGrid.MinX(key);
 			float minz = TileGrid.MinZ(key);
