@@ -22,10 +22,10 @@ public class FarLandTests : PluginRun
         {
             var key = view.Key;
             float spacing = TileGrid.Spacing(key.Level);
-            for (int i = 0; i < 65; i += 16)
-                for (int j = 0; j < 65; j += 16)
+            for (int i = 0; i < TileGrid.Verts; i += 16)
+                for (int j = 0; j < TileGrid.Verts; j += 16)
                     Assert.Equal(WorldGenerator.instance.GetHeight(TileGrid.MinX(key) + j * spacing, TileGrid.MinZ(key) + i * spacing),
-                        view.Tile.Heights[i * 65 + j], 2);
+                        view.Tile.Heights[i * TileGrid.Verts + j], 2);
         }
         var built = (TileBuilder<TerrainTile>)Field("_terrain._builder");
         Assert.Equal((shown.Count, 0), (built.Generated, built.Loaded));
