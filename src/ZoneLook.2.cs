@@ -125,8 +125,8 @@ namespace FarLands
                 {
                     // Another camera renders inside this one's render: the game's materials are
                     // back until it is done, then the swap is applied again.
-                    Restore(keep: true);
                     _interrupted = _rendering;
+                    Restore(keep: true);
                     _rendering = null;
                     _nested = 1;
                     return;

@@ -108,11 +108,12 @@ namespace FarLands
                 // A different camera arriving while a swap is applied starts a nested render.
                 if (_rendering != null && cam != _rendering)
                 {
-                    // Another camera renders inside the swapped one: take the swap back for it.
+                    // Another camera renders inside the swapped one: the outer camera is
+                    // remembered before the swap is taken back for it, as Restore clears it.
+                    _interrupted = _rendering;
                     Restore(keep: true);
 
-                    // The outer camera is remembered, and the count starts at 1 for this camera.
-                    _interrupted = _rendering;
+                    // The count starts at 1 for this camera.
                     _rendering = null;
                     _nested = 1;
                     return;
